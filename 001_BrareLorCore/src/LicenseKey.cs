@@ -161,8 +161,9 @@ public sealed record LicenseKey(
         (value ?? string.Empty).Replace("\\", "\\\\").Replace("|", "\\p");
 
     /// <summary>
-    /// Undoes the pipe escape before the backslash escape, the reverse of Escape.
+    /// Undoes both escapes in one pass, the reverse of Escape, so an escaped backslash before a
+    /// <c>p</c> stays a backslash.
     /// </summary>
     private static string Unescape(string value) =>
-        (value ?? string.Empty).Replace("\\p", "|").Replace("\\\\", "\\");
+        System.Text.RegularExpressions.Regex.Replace(value ?? string.Empty, @"\\([\\p])", m => m.Groups[1].Value == "p" ? "|" : "\\");
 }
