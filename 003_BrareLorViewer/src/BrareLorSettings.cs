@@ -129,7 +129,7 @@ namespace BrareLor.Viewer {
                 "ConnectionPort=" + BrareLor.Viewer.Shims.MathCompat.Clamp(ConnectionPort, 1, 65535).ToString(),
                 "ConnectionDatabase=" + (ConnectionDatabase ?? string.Empty),
                 "ConnectionUser=" + (ConnectionUser ?? string.Empty),
-                "ConnectionPassword=" + Protect(ConnectionPassword),
+                "ConnectionPassword=" + SettingsSecret.Protect(ConnectionPassword),
                 "ConnectionCharset=" + (ConnectionCharset ?? string.Empty),
                 "ConnectionWindowsAuth=" + ConnectionWindowsAuth.ToString(),
                 "ConnectionTrustCertificate=" + ConnectionTrustCertificate.ToString(),
@@ -139,7 +139,7 @@ namespace BrareLor.Viewer {
                 "LookupSortColumns=" + (LookupSortColumns ?? string.Empty),
                 "LookupColumnLabels=" + (LookupColumnLabels ?? string.Empty),
                 "LookupQueryMode=" + NormalizeChoice(LookupQueryMode, "Simple"),
-                "LookupQueryText=" + EncodeMultiline(LookupQueryText),
+                "LookupQueryText=" + SettingsSecret.EncodeMultiline(LookupQueryText),
                 "LookupMatchMode=" + NormalizeChoice(LookupMatchMode, "Exact"),
                 "LookupLimit=" + BrareLor.Viewer.Shims.MathCompat.Clamp(LookupLimit, 1, 500).ToString(),
                 "CommandTimeoutSeconds=" + BrareLor.Viewer.Shims.MathCompat.Clamp(CommandTimeoutSeconds, 1, MinPaneHeight).ToString(),
@@ -286,7 +286,7 @@ namespace BrareLor.Viewer {
                 ConnectionUser = value;
             } else if (String.Equals(key, "ConnectionPassword", StringComparison.OrdinalIgnoreCase)) {
                 // An undecodable value becomes an empty password, so the user must re-enter it.
-                ConnectionPassword = Unprotect(value);
+                ConnectionPassword = SettingsSecret.Unprotect(value);
             } else if (String.Equals(key, "ConnectionWindowsAuth", StringComparison.OrdinalIgnoreCase)) {
                 ConnectionWindowsAuth = String.Equals(value, "True", StringComparison.OrdinalIgnoreCase);
             } else if (String.Equals(key, "ConnectionTrustCertificate", StringComparison.OrdinalIgnoreCase)) {
@@ -319,7 +319,7 @@ namespace BrareLor.Viewer {
             } else if (String.Equals(key, "LookupQueryMode", StringComparison.OrdinalIgnoreCase)) {
                 LookupQueryMode = String.IsNullOrWhiteSpace(value) ? LookupQueryMode : value;
             } else if (String.Equals(key, "LookupQueryText", StringComparison.OrdinalIgnoreCase)) {
-                LookupQueryText = DecodeMultiline(value);
+                LookupQueryText = SettingsSecret.DecodeMultiline(value);
             } else if (String.Equals(key, "LookupMatchMode", StringComparison.OrdinalIgnoreCase)) {
                 LookupMatchMode = String.IsNullOrWhiteSpace(value) ? LookupMatchMode : value;
             } else if (String.Equals(key, "LookupLimit", StringComparison.OrdinalIgnoreCase)) {
@@ -436,50 +436,6 @@ namespace BrareLor.Viewer {
         }
 
         /// <summary>
-        /// Encrypts with DPAPI for the current Windows user and returns Base64. Any failure returns
-        /// an empty string, which means the stored password is blank, not kept in plain text. Empty
-        /// input stays empty.
-        /// </summary>
-        private static string Protect(string value) {
-            if (String.IsNullOrEmpty(value)) {
-                return string.Empty;
-            }
-
-            try {
-                byte[] secret = System.Text.Encoding.UTF8.GetBytes(value);
-                byte[] protectedBytes = System.Security.Cryptography.ProtectedData.Protect(
-                    secret,
-                    null,
-                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                return Convert.ToBase64String(protectedBytes);
-            } catch (Exception) {
-                return string.Empty;
-            }
-        }
-
-        /// <summary>
-        /// Only the same Windows user, normally on the same machine, can decrypt this value. Bad
-        /// Base64, a foreign user or any other failure gives an empty string instead of an
-        /// exception.
-        /// </summary>
-        private static string Unprotect(string value) {
-            if (String.IsNullOrWhiteSpace(value)) {
-                return string.Empty;
-            }
-
-            try {
-                byte[] protectedBytes = Convert.FromBase64String(value);
-                byte[] secret = System.Security.Cryptography.ProtectedData.Unprotect(
-                    protectedBytes,
-                    null,
-                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                return System.Text.Encoding.UTF8.GetString(secret);
-            } catch (Exception) {
-                return string.Empty;
-            }
-        }
-
-        /// <summary>
         /// Uses the invariant culture to match FormatNullableDouble, so "1.5" reads the same under
         /// any locale. An empty or invalid value gives null, meaning no stored bound.
         /// </summary>
@@ -499,53 +455,6 @@ namespace BrareLor.Viewer {
                 return string.Empty;
             }
             return value.Value.ToString(CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>
-        /// Backslashes are doubled first so that escapes added later are not doubled again. CRLF
-        /// and lone CR become LF before the newline escape, so the value always fits on one line.
-        /// For example, a value with a backslash followed by a line break on the next line is
-        /// written as a doubled backslash followed by a backslash-n escape.
-        /// </summary>
-        private static string EncodeMultiline(string value) {
-            if (String.IsNullOrEmpty(value)) {
-                return string.Empty;
-            }
-            return value
-                .Replace("\\", "\\\\")
-                .Replace("\r\n", "\n")
-                .Replace("\r", "\n")
-                .Replace("\n", "\\n")
-                .Replace("\t", "\\t");
-        }
-
-        /// <summary>
-        /// Reverses EncodeMultiline. Backslash followed by n, t or another backslash becomes LF,
-        /// tab or a single backslash. An unknown escape keeps both characters, and a trailing lone
-        /// backslash is kept as-is. CR is never restored, so text read back uses LF line ends.
-        /// </summary>
-        private static string DecodeMultiline(string value) {
-            if (String.IsNullOrEmpty(value)) {
-                return string.Empty;
-            }
-            var builder = new System.Text.StringBuilder(value.Length);
-            for (int i = 0; i < value.Length; ++i) {
-                char ch = value[i];
-                if (ch != '\\' || i + 1 >= value.Length) {
-                    builder.Append(ch);
-                    continue;
-                }
-
-                char next = value[++i];
-                // For an unknown escape, the ternary appends the backslash and the line below then
-                // appends the escaped character itself.
-                builder.Append(next == 'n' ? '\n' : next == 't' ? '\t' : next == '\\' ? '\\' : '\\');
-                if (next == 'n' || next == 't' || next == '\\') {
-                    continue;
-                }
-                builder.Append(next);
-            }
-            return builder.ToString();
         }
 
         /// <summary>

@@ -1410,7 +1410,7 @@ namespace BrareLor.Viewer
 
                 return new LookupRequest
                        {
-                           Mode = LookupQueryMode.Template,
+                           Mode = LookupQueryMode.Simple,
                            Table = _settings.LookupTable,
                            SearchColumn = _settings.LookupSearchColumn,
                            Columns = LookupQueryBuilder.ParseColumns(_settings.LookupDisplayColumns),
@@ -1440,7 +1440,7 @@ namespace BrareLor.Viewer
 
             return new LookupRequest
                    {
-                       Mode = LookupQueryMode.Template,
+                       Mode = LookupQueryMode.Simple,
                        Table = profile.Table,
                        SearchColumn = profile.SearchColumn,
                        Columns = LookupQueryBuilder.ParseColumns(profile.DisplayColumns),
