@@ -11,16 +11,17 @@ internal static class TestDatabases
 
     public static ConnectionSettings PostgreSql => Read("PG", DataSourceKind.PostgreSql, 5432);
 
-    public static ConnectionSettings Firebird => Read("FB", DataSourceKind.Firebird, 3050) with { Charset = "UTF8" };
+    public static ConnectionSettings Firebird => Read("FB", DataSourceKind.Firebird, 3050, "/tmp/brarelor-db/fb/brarelor_test.fdb") with { Charset = "UTF8" };
 
-    private static ConnectionSettings Read(string prefix, DataSourceKind kind, int port) => new()
+    private static ConnectionSettings Read(string prefix, DataSourceKind kind, int port, string database = "brarelor_test") => new()
     {
         Kind = kind,
         Host = Env(prefix, "HOST", "127.0.0.1"),
         Port = int.Parse(Env(prefix, "PORT", port.ToString())),
         User = Env(prefix, "USER", "brarelor"),
         Password = Env(prefix, "PASSWORD", "brarelor"),
-        Database = Env(prefix, "DATABASE", "brarelor_test"),
+        TrustServerCertificate = true,
+        Database = Env(prefix, "DATABASE", database),
     };
 
     private static string Env(string prefix, string name, string fallback) =>

@@ -60,7 +60,7 @@ public sealed class FirebirdLookupDataSource : ILookupDataSource
         {
             // Firebird pads CHAR identifiers with trailing spaces, so names are trimmed before
             // they are shown or compared.
-            tables.Add(new TableInfo(reader.GetString(0).TrimEnd(), _settings.Database, reader.GetString(1)));
+            tables.Add(new TableInfo(reader.GetString(0).TrimEnd(), _settings.Database, reader.GetString(1).TrimEnd()));
         }
         return tables;
     }

@@ -101,7 +101,7 @@ namespace BrareLor.Core
             // SQL Server has no LIKE escape character by default, so declare one explicitly;
             // its TOP (n) cap is emitted above instead.
             if (request.MatchMode != LookupMatchMode.Exact
-                && (kind == DataSourceKind.SqlServer || kind == DataSourceKind.PostgreSql))
+                && (kind == DataSourceKind.SqlServer || kind == DataSourceKind.PostgreSql || kind == DataSourceKind.Firebird))
                 sql.Append(" ESCAPE '!'");
 
             // ORDER BY has to come after any ESCAPE clause and before LIMIT, or the statement is
@@ -142,7 +142,7 @@ namespace BrareLor.Core
         /// The value handed to the driver, with LIKE wildcards made literal for non-exact matching.
         /// Escaping happens here rather than in SQL because the escape syntax differs across
         /// databases: MySQL paths use the default backslash escape, while SQL Server and
-        /// PostgreSQL use an explicit <c>ESCAPE '!'</c>.
+        /// PostgreSQL (and Firebird, which has no default escape) use an explicit <c>ESCAPE '!'</c>.
         /// </summary>
         private static string MatchValue(LookupRequest request, DataSourceKind kind = DataSourceKind.MySql)
         {
@@ -152,7 +152,7 @@ namespace BrareLor.Core
             if (request.Mode == LookupQueryMode.Advanced || request.MatchMode == LookupMatchMode.Exact)
                 return value;
 
-            if (kind == DataSourceKind.SqlServer || kind == DataSourceKind.PostgreSql)
+            if (kind == DataSourceKind.SqlServer || kind == DataSourceKind.PostgreSql || kind == DataSourceKind.Firebird)
             {
                 // "!" is escaped first; otherwise the "!" inserted before "%" and "_" would be
                 // doubled. Example: "50%_a!" becomes "50!%!_a!!".

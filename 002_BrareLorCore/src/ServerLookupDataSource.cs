@@ -250,7 +250,7 @@ public sealed class ServerLookupDataSource : ILookupDataSource
     /// <summary>
     /// Names are compared in lower case, so "INT" and "int" both count as numeric.
     /// </summary>
-    private static bool IsNumericType(string dataType) => dataType.ToLowerInvariant() switch
+    private static bool IsNumericType(string dataType) => dataType.Split('(')[0].ToLowerInvariant() switch
     {
         "int" or "bit" or "bigint" or "double" or "smallint" or "mediumint" or "tinyint" or "decimal"
             or "numeric" or "integer" or "float" or "money" or "real" or "double precision" or "smallmoney" => true,

@@ -1,0 +1,11 @@
+-- Test schema for Firebird (names are stored upper case); tests/databases.sh loads it once.
+CREATE TABLE items (id INTEGER PRIMARY KEY, code VARCHAR(20) NOT NULL, name VARCHAR(40), price NUMERIC(10,2));
+CREATE VIEW item_codes AS SELECT id, code FROM items;
+INSERT INTO items VALUES (1, 'A-100', 'Bolt', 1.50);
+INSERT INTO items VALUES (2, 'A-101', 'Nut', 0.25);
+INSERT INTO items VALUES (3, 'B-200', 'Washer', 0.15);
+INSERT INTO items VALUES (4, '50%', 'Half', 5.00);
+INSERT INTO items VALUES (5, '500', 'Five hundred', 500.00);
+INSERT INTO items VALUES (6, 'A_1', 'Underscore', 1.00);
+INSERT INTO items VALUES (7, 'AB1', 'Letters', 2.00);
+COMMIT;
