@@ -95,7 +95,7 @@ namespace BrareLor.ExcelAddIn
 
         internal static ConnectionSettings BuildConnectionSettings(AddInSettings settings)
         {
-            DatabaseKind kind = LookupDataSourceFactory.ParseKind(settings.DataSourceKind);
+            DataSourceKind kind = LookupDataSourceFactory.ParseKind(settings.DataSourceKind);
             return new ConnectionSettings
             {
                 Kind = kind,
