@@ -20,6 +20,7 @@ namespace BrareLor.Viewer
             Action<string> onError = null)
         {
             if (options == null) throw new ArgumentNullExceptionShim("options");
+            GC.KeepAlive(typeof(Window)); // Without WPF (Mono) this fails here, where the caller reports it, not on the window's thread.
 
             Thread thread = new Thread(delegate()
             {

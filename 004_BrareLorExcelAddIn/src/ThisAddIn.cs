@@ -429,6 +429,7 @@ namespace BrareLor.ExcelAddIn
             try
             {
                 paneHost = new LookupPaneHost();
+                paneHost.PreferredWidthChanged += PaneHost_PreferredWidthChanged;
                 taskPane = CustomTaskPanes.Add(paneHost, "BrareLor", Application.ActiveWindow);
                 taskPane.DockPosition = ParseDock(settings.PaneDock);
                 paneHost.ApplyPaneLayout(IsHorizontalDock(taskPane.DockPosition));
@@ -504,6 +505,27 @@ namespace BrareLor.ExcelAddIn
             }
             catch (Exception)
             {
+            }
+        }
+
+        // Adds or removes the selection handler at most once, so a repeated call neither doubles
+        // the lookups nor leaves a handler behind.
+        private void HookSelectionChanged(bool hook)
+        {
+            if (hook == selectionHooked)
+                return;
+
+            try
+            {
+                if (hook)
+                    Application.SheetSelectionChange += Application_SheetSelectionChange;
+                else
+                    Application.SheetSelectionChange -= Application_SheetSelectionChange;
+                selectionHooked = hook;
+            }
+            catch (Exception ex)
+            {
+                ShutdownTrace.Step("selection event hook failed: " + ex.Message);
             }
         }
 
@@ -818,6 +840,39 @@ namespace BrareLor.ExcelAddIn
                 UnregisterCellContextMenu();
         }
 
+        // Adds one "Open in BrareLor" entry to the cell menu, after removing any left from an
+        // earlier session. The button is kept so its Click handler stays connected.
+        private void RegisterCellContextMenu()
+        {
+            try
+            {
+                ReleaseContextButtons();
+                RemoveExistingContextMenuItems();
+
+                Office.CommandBar menu = Application.CommandBars[CellMenuName];
+                var button = (Office.CommandBarButton)menu.Controls.Add(Office.MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
+                button.Caption = ContextMenuCaption;
+                button.Tag = ContextMenuTag;
+                button.Click += OpenLookupContextButton_Click;
+                contextButtons.Add(button);
+            }
+            catch (Exception ex)
+            {
+                ShutdownTrace.Step("context menu registration failed: " + ex.Message);
+            }
+        }
+
+        private void ReleaseContextButtons()
+        {
+            foreach (Office.CommandBarButton button in contextButtons)
+            {
+                try { button.Click -= OpenLookupContextButton_Click; }
+                catch (Exception) { }
+                ComReference.Release(button);
+            }
+            contextButtons.Clear();
+        }
+
         private void UnregisterCellContextMenu()
         {
             try
@@ -893,6 +948,75 @@ namespace BrareLor.ExcelAddIn
         private void OpenLookupContextButton_Click(Office.CommandBarButton ctrl, ref bool cancelDefault)
         {
             AddInActions.OpenLookupFromActiveCell();
+        }
+
+        private void ThisAddIn_Startup(object sender, EventArgs e)
+        {
+            AddInActions.Startup();
+            Application.WorkbookBeforeClose += Application_WorkbookBeforeClose;
+            Application.WindowActivate += Application_WindowActivate;
+            ApplyContextMenuSettings();
+            ApplyShortcutSettings();
+            ApplyCellHighlightSettings();
+        }
+
+        private void ThisAddIn_Shutdown(object sender, EventArgs e)
+        {
+            shuttingDown = true;
+            ShutdownTrace.Step("add-in shutdown begin");
+            try
+            {
+                Application.WorkbookBeforeClose -= Application_WorkbookBeforeClose;
+                Application.WindowActivate -= Application_WindowActivate;
+            }
+            catch (Exception ex)
+            {
+                ShutdownTrace.Step("application event detach failed: " + ex.Message);
+            }
+
+            // Each step is its own call, so a pane that fails to shut down (or, without WPF, to
+            // load) still leaves the menu, hooks and timers to be released.
+            try
+            {
+                PreparePanesForShutdown();
+                ReleaseTaskPane();
+            }
+            catch (Exception ex)
+            {
+                ShutdownTrace.Step("task pane shutdown failed: " + ex.Message);
+            }
+
+            UnregisterCellContextMenu();
+            if (keyboardShortcutHook != null)
+            {
+                keyboardShortcutHook.Dispose();
+                keyboardShortcutHook = null;
+            }
+            if (selectedCellHighlight != null)
+            {
+                selectedCellHighlight.Dispose();
+                selectedCellHighlight = null;
+            }
+            if (closeCheckTimer != null)
+            {
+                closeCheckTimer.Stop();
+                closeCheckTimer.Dispose();
+                closeCheckTimer = null;
+            }
+            BrareLorRibbon.Shutdown();
+            AddInActions.Shutdown();
+            ShutdownWpfDispatcher();
+            ForceFinalCleanup();
+            ShutdownTrace.Step("add-in shutdown complete");
+        }
+
+        private void PreparePanesForShutdown()
+        {
+            foreach (WindowPane pane in windowPanes.Values)
+            {
+                if (pane.Host != null)
+                    pane.Host.PrepareForExcelShutdown();
+            }
         }
 
         private void InternalStartup()
