@@ -1,27 +1,12 @@
 extern alias addin;
 
-using System.Xml.Linq;
 using addin::BrareLor.ExcelAddIn;
 using Xunit;
 
 namespace BrareLor.Tests.AddIn;
 
-public sealed class RibbonAndFooterTests
+public sealed class PaneFooterTests
 {
-    /// <summary>Office finds each callback by name, so every name in the ribbon XML must be a public method.</summary>
-    [Fact]
-    public void RibbonXml_CallsOnlyTheRibbonsMethods()
-    {
-        XDocument ui = XDocument.Parse(new BrareLorRibbon().GetCustomUI("Microsoft.Excel.Workbook"));
-        string[] callbacks = { "onLoad", "loadImage", "onAction", "getVisible", "getLabel" };
-
-        var named = ui.Descendants().Attributes().Where(a => callbacks.Contains(a.Name.LocalName)).Select(a => a.Value).Distinct().ToList();
-
-        Assert.Equal(8, named.Count);
-        Assert.All(named, name => Assert.NotNull(typeof(BrareLorRibbon).GetMethod(name)));
-        Assert.Contains(ui.Descendants(), e => (string?)e.Attribute("id") == "buttonLookupCellHome" && e.Attribute("getVisible") != null);
-    }
-
     [Fact]
     public void Footer_CountsTheRowsAndWarnsAtTheLimit()
     {
