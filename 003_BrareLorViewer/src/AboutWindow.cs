@@ -368,7 +368,7 @@ namespace BrareLor.Viewer
         /// Returns the value TextBlock so callers can update it later. Long values are trimmed with
         /// an ellipsis, not wrapped.
         /// </summary>
-        static TextBlock AddInfo(Grid grid, int row, string labelText, string value)
+        internal static TextBlock AddInfo(Grid grid, int row, string labelText, string value)
         {
             var label = new TextBlock
             {

@@ -75,11 +75,10 @@ namespace BrareLor.Viewer
             {
                 details.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             }
-            _statusValue = AddInfo(details, 0, "Status");
-            _planValue = AddInfo(details, 1, "Plan");
-            _expiresValue = AddInfo(details, 2, "Expires");
-            var machineCode = AddInfo(details, 3, "Machine code");
-            machineCode.Text = HardwareId.Format(HardwareId.Current);
+            _statusValue = AboutWindow.AddInfo(details, 0, "Status", string.Empty);
+            _planValue = AboutWindow.AddInfo(details, 1, "Plan", string.Empty);
+            _expiresValue = AboutWindow.AddInfo(details, 2, "Expires", string.Empty);
+            var machineCode = AboutWindow.AddInfo(details, 3, "Machine code", HardwareId.Format(HardwareId.Current));
             machineCode.FontFamily = new FontFamily("Consolas");
 
             var copy = DialogButton.Create("Copy", false, 74);
@@ -134,32 +133,6 @@ namespace BrareLor.Viewer
 
             Content = root;
             RefreshLicenseStatus();
-        }
-
-        static TextBlock AddInfo(Grid grid, int row, string labelText)
-        {
-            var label = new TextBlock
-            {
-                Text = labelText,
-                Foreground = MutedBrush,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                Margin = new Thickness(0, 0, 0, 8),
-            };
-            Grid.SetColumn(label, 0);
-            Grid.SetRow(label, row);
-            grid.Children.Add(label);
-
-            var text = new TextBlock
-            {
-                Foreground = InkBrush,
-                VerticalAlignment = System.Windows.VerticalAlignment.Center,
-                TextTrimming = TextTrimming.CharacterEllipsis,
-                Margin = new Thickness(0, 0, 0, 8),
-            };
-            Grid.SetColumn(text, 1);
-            Grid.SetRow(text, row);
-            grid.Children.Add(text);
-            return text;
         }
 
         void RefreshLicenseStatus()

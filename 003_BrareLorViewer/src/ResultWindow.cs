@@ -740,7 +740,7 @@ namespace BrareLor.Viewer
             }
         }
 
-        private static Path BuildCogGlyph(double size)
+        internal static Path BuildCogGlyph(double size)
         {
             // The circle is split into 16 slices, one tooth and one gap each for 8 teeth.
             const double toothAngle = Math.PI * 2 / 16;

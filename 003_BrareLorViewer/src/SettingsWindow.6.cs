@@ -231,49 +231,7 @@ namespace BrareLor.Viewer
         /// </summary>
         private UIElement CreateGearGlyph()
         {
-            // The circle is split into 16 slices, one tooth and one gap each, around the 6,6
-            // centre; the teeth rise from radius 4.05 to 5.45.
-            const double toothAngle = Math.PI * 2 / 16;
-            PathFigure gear = new PathFigure { IsClosed = true, IsFilled = true };
-            bool first = true;
-            void Corner(double radius, double angle)
-            {
-                Point point = new Point(6.0 + radius * Math.Cos(angle), 6.0 + radius * Math.Sin(angle));
-                if (first)
-                {
-                    gear.StartPoint = point;
-                    first = false;
-                }
-                else
-                {
-                    gear.Segments.Add(new LineSegment(point, true));
-                }
-            }
-
-            for (int i = 0; i < 8; i++)
-            {
-                Corner(5.45, i * 2 * toothAngle - toothAngle * 0.34);
-                Corner(5.45, i * 2 * toothAngle + toothAngle * 0.34);
-                Corner(4.05, i * 2 * toothAngle + toothAngle * 1.05);
-                Corner(4.05, (i + 1) * 2 * toothAngle - toothAngle * 1.05);
-            }
-
-            PathGeometry body = new PathGeometry();
-            body.Figures.Add(gear);
-            // EvenOdd turns the small centre circle into a hole through the gear.
-            GeometryGroup cog = new GeometryGroup { FillRule = FillRule.EvenOdd };
-            cog.Children.Add(body);
-            cog.Children.Add(new EllipseGeometry(new Point(6.0, 6.0), 1.85, 1.85));
-            return new Path
-            {
-                Data = cog,
-                Stretch = Stretch.Uniform,
-                Fill = MutedBrush,
-                Width = 13,
-                Height = 13,
-                HorizontalAlignment = HorizontalAlignment.Center,
-                VerticalAlignment = VerticalAlignment.Center
-            };
+            return ResultWindow.BuildCogGlyph(13);
         }
 
         /// <summary>
