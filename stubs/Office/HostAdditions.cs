@@ -52,12 +52,12 @@ namespace OfficeStandIn
 
         public object Width
         {
-            get { return ColumnWidth; }
+            get { return _columns * ColumnWidth; }
         }
 
         public object Height
         {
-            get { return RowHeight; }
+            get { return _rows * RowHeight; }
         }
     }
 
@@ -84,7 +84,7 @@ namespace OfficeStandIn
 
         public Range VisibleRange
         {
-            get { return _window.Sheet == null ? null : new ExcelArea(_window.Sheet, 1, 1, 30, 20); }
+            get { return _window.Sheet == null ? null : new ExcelRange(_window.Sheet, 1, 1, 30, 20); }
         }
 
         public int PointsToScreenPixelsX(int Points)
@@ -95,86 +95,6 @@ namespace OfficeStandIn
         public int PointsToScreenPixelsY(int Points)
         {
             return (int)Math.Round(Points * 96 / 72.0);
-        }
-    }
-
-    /// <summary>A block of cells on a worksheet, as Excel's Range for more than one cell.</summary>
-    public sealed partial class ExcelArea : Range
-    {
-        private readonly ExcelWorksheet _sheet;
-        private readonly int _rows;
-        private readonly int _columns;
-
-        public ExcelArea(ExcelWorksheet sheet, int row, int column, int rows, int columns)
-        {
-            _sheet = sheet;
-            Row = row;
-            Column = column;
-            _rows = rows;
-            _columns = columns;
-        }
-
-        public Range Cells
-        {
-            get { return this; }
-        }
-
-        public object this[object RowIndex, object ColumnIndex]
-        {
-            get { return new ExcelRange(_sheet, Row + Convert.ToInt32(RowIndex) - 1, Column + Convert.ToInt32(ColumnIndex) - 1); }
-        }
-
-        public int Count
-        {
-            get { return _rows * _columns; }
-        }
-
-        /// <summary>Like Excel: a 1-based array of the values; setting one value fills every cell.</summary>
-        public object Value2
-        {
-            get
-            {
-                object[,] values = (object[,])Array.CreateInstance(typeof(object), new[] { _rows, _columns }, new[] { 1, 1 });
-                for (int r = 1; r <= _rows; r++)
-                    for (int c = 1; c <= _columns; c++)
-                        values[r, c] = _sheet.GetValue(Row + r - 1, Column + c - 1);
-                return values;
-            }
-            set
-            {
-                for (int r = 0; r < _rows; r++)
-                    for (int c = 0; c < _columns; c++)
-                        _sheet.SetValue(Row + r, Column + c, value);
-            }
-        }
-
-        public int Row { get; }
-
-        public int Column { get; }
-
-        public Worksheet Worksheet
-        {
-            get { return _sheet; }
-        }
-
-        public object Left
-        {
-            get { return (Column - 1) * ExcelRange.ColumnWidth; }
-        }
-
-        public object Top
-        {
-            get { return (Row - 1) * ExcelRange.RowHeight; }
-        }
-
-        public object Width
-        {
-            get { return _columns * ExcelRange.ColumnWidth; }
-        }
-
-        public object Height
-        {
-            get { return _rows * ExcelRange.RowHeight; }
         }
     }
 }

@@ -149,12 +149,17 @@ namespace OfficeStandIn
         }
     }
 
-    /// <summary>One cell of a worksheet; its value lives in the worksheet.</summary>
+    /// <summary>
+    /// A cell, or a block of rows x columns cells, of a worksheet; the values live in the
+    /// worksheet. Value2 is the top-left cell's: the add-in reads and writes single cells only.
+    /// </summary>
     public sealed partial class ExcelRange : Range
     {
         private readonly ExcelWorksheet _sheet;
+        private readonly int _rows;
+        private readonly int _columns;
 
-        public ExcelRange(ExcelWorksheet sheet, int row, int column)
+        public ExcelRange(ExcelWorksheet sheet, int row, int column, int rows = 1, int columns = 1)
         {
             if (row < 1 || column < 1)
             {
@@ -164,6 +169,8 @@ namespace OfficeStandIn
             _sheet = sheet;
             Row = row;
             Column = column;
+            _rows = rows;
+            _columns = columns;
         }
 
         public Range Cells
@@ -179,7 +186,7 @@ namespace OfficeStandIn
 
         public int Count
         {
-            get { return 1; }
+            get { return _rows * _columns; }
         }
 
         public object Value2
