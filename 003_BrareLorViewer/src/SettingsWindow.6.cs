@@ -262,13 +262,7 @@ namespace BrareLor.Viewer
         private void ConfigureTextBox(TextBox box, string text)
         {
             box.Text = text ?? string.Empty;
-            box.Width = 240d;
-            box.MinWidth = 240d;
-            box.HorizontalAlignment = HorizontalAlignment.Left;
-            box.Padding = new Thickness(4, 3, 4, 3);
-            box.VerticalContentAlignment = VerticalAlignment.Center;
-            box.BorderBrush = LineBrush;
-            box.Foreground = InkBrush;
+            ApplyInputLook(box);
         }
 
         private void ConfigureCheckBox(CheckBox box, string content, bool isChecked)
@@ -279,6 +273,12 @@ namespace BrareLor.Viewer
         }
 
         private void ConfigurePasswordBox(PasswordBox box)
+        {
+            ApplyInputLook(box);
+        }
+
+        /// <summary>The look text and password boxes share.</summary>
+        private static void ApplyInputLook(Control box)
         {
             box.Width = 240d;
             box.MinWidth = 240d;
