@@ -112,6 +112,7 @@ namespace BrareLor.ExcelAddIn
                 {
                     settingsWatcher.EnableRaisingEvents = false;
                     settingsWatcher.Changed -= OnSettingsFileChanged;
+                    settingsWatcher.Renamed -= OnSettingsFileChanged;
                     settingsWatcher.Dispose();
                 }
                 catch (Exception)
@@ -296,9 +297,11 @@ namespace BrareLor.ExcelAddIn
 
                 settingsWatcher = new System.IO.FileSystemWatcher(folder, System.IO.Path.GetFileName(AddInSettings.SettingsPath))
                 {
-                    NotifyFilter = System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.Size,
+                    NotifyFilter = System.IO.NotifyFilters.LastWrite | System.IO.NotifyFilters.Size | System.IO.NotifyFilters.FileName,
                 };
+                // SettingsFileWriter replaces the file by a rename, which is not a Changed event.
                 settingsWatcher.Changed += OnSettingsFileChanged;
+                settingsWatcher.Renamed += OnSettingsFileChanged;
                 settingsWatcher.EnableRaisingEvents = true;
             }
             catch (Exception)

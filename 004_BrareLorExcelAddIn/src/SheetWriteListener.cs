@@ -9,7 +9,7 @@ namespace BrareLor.ExcelAddIn
 {
     /// <summary>
     /// The add-in's end of the result window's "Write value to sheet": a per-user pipe on which
-    /// each line is a value for the active cell. Values are written on Excel's UI thread.
+    /// each connection carries one value for the active cell. Values are written on Excel's UI thread.
     /// </summary>
     internal static class SheetWriteListener
     {
@@ -59,12 +59,14 @@ namespace BrareLor.ExcelAddIn
                         pipe.WaitForConnection();
                         using (StreamReader reader = new StreamReader(pipe))
                         {
-                            string line;
-                            while ((line = reader.ReadLine()) != null)
-                            {
-                                string value = line;
-                                uiContext.Post(_ => AddInActions.WriteValueToActiveCell(value), null);
-                            }
+                            // One connection is one value, which may itself hold line breaks;
+                            // only the line break that WriteLine adds is dropped.
+                            string value = reader.ReadToEnd();
+                            if (value.EndsWith("\r\n", StringComparison.Ordinal))
+                                value = value.Substring(0, value.Length - 2);
+                            else if (value.EndsWith("\n", StringComparison.Ordinal))
+                                value = value.Substring(0, value.Length - 1);
+                            uiContext.Post(_ => AddInActions.WriteValueToActiveCell(value), null);
                         }
                     }
                 }

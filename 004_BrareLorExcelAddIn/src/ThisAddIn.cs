@@ -840,8 +840,10 @@ namespace BrareLor.ExcelAddIn
                 UnregisterCellContextMenu();
         }
 
-        // Adds one "Open in BrareLor" entry to the cell menu, after removing any left from an
-        // earlier session. The button is kept so its Click handler stays connected.
+        // Adds one "Open in BrareLor" entry to each cell menu (a plain cell and a cell in a table),
+        // after removing any left from an earlier session. The buttons are kept so their Click
+        // handlers stay connected. Office raises Click on every button that shares a Tag, so each
+        // menu's button gets its own; the caption still finds them all for removal.
         private void RegisterCellContextMenu()
         {
             try
@@ -849,12 +851,15 @@ namespace BrareLor.ExcelAddIn
                 ReleaseContextButtons();
                 RemoveExistingContextMenuItems();
 
-                Office.CommandBar menu = Application.CommandBars[CellMenuName];
-                var button = (Office.CommandBarButton)menu.Controls.Add(Office.MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
-                button.Caption = ContextMenuCaption;
-                button.Tag = ContextMenuTag;
-                button.Click += OpenLookupContextButton_Click;
-                contextButtons.Add(button);
+                foreach (string menuName in CleanupMenuNames)
+                {
+                    Office.CommandBar menu = Application.CommandBars[menuName];
+                    var button = (Office.CommandBarButton)menu.Controls.Add(Office.MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
+                    button.Caption = ContextMenuCaption;
+                    button.Tag = ContextMenuTag + "." + menuName;
+                    button.Click += OpenLookupContextButton_Click;
+                    contextButtons.Add(button);
+                }
             }
             catch (Exception ex)
             {

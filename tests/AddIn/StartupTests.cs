@@ -25,6 +25,8 @@ namespace BrareLor.Tests.AddIn;
 public sealed class StartupTests : IDisposable
 {
     private static readonly BlockingCollection<Action> UiWork = StartUiThread();
+    /// <summary>Excel's menus for a plain cell and for a cell in a table.</summary>
+    private static readonly string[] CellMenus = { "Cell", "List Range Popup" };
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "brarelor-start-" + Guid.NewGuid().ToString("N"));
     private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private AddInHost? _host;
@@ -46,17 +48,35 @@ public sealed class StartupTests : IDisposable
     }
 
     [Fact]
-    public void Startup_AddsOneCellMenuEntry_AndShutdownRemovesIt() => OnUiThread(() =>
+    public void Startup_AddsOneEntryToEachCellMenu_AndShutdownRemovesThem() => OnUiThread(() =>
     {
         AddInHost host = Start();
-        // Applied again when the settings window closes: still one entry.
+        // Applied again when the settings window closes: still one entry in each.
         Globals.ThisAddIn.ApplyContextMenuSettings();
-        Assert.Equal(new[] { "Open in BrareLor" }, host.MenuEntries("Cell").Select(e => e.Caption));
+        foreach (string menu in CellMenus)
+            Assert.Equal(new[] { "Open in BrareLor" }, host.MenuEntries(menu).Select(e => e.Caption));
 
         host.Stop();
         _host = null;
 
-        Assert.Empty(host.MenuEntries("Cell"));
+        Assert.All(CellMenus, menu => Assert.Empty(host.MenuEntries(menu)));
+    });
+
+    /// <summary>The settings window saves by replacing the file, which the add-in must still see.</summary>
+    [Fact]
+    public void SettingsSavedWhileExcelRuns_AreApplied() => OnUiThread(() =>
+    {
+        AddInHost host = Start();
+        // Settings can't open under Mono, but opening it starts the watcher first.
+        AnswerMessage(AddInActions.OpenSettings, "OK");
+        BrareLor.Viewer.BrareLorSettings settings = BrareLor.Viewer.BrareLorSettings.Load();
+        settings.ShowContextMenuItem = false;
+        settings.HomeTabLookupLabel = "Find part";
+
+        settings.Save();
+
+        Assert.True(PumpUntil(() => host.MenuEntries("Cell").Count == 0));
+        Assert.Contains("buttonLookupCellHome", host.Ribbon.UI.Invalidated);
     });
 
     [Fact]
@@ -119,11 +139,13 @@ public sealed class StartupTests : IDisposable
         {
             pipe.Connect(2000);
             using StreamWriter writer = new StreamWriter(pipe);
-            writer.WriteLine("P-7");
+            // A multi-line text cell from the result is still one value.
+            writer.WriteLine("P-7\r\nRack 4");
         }
 
-        Assert.True(PumpUntil(() => host.Excel.Cell(4, 1).Value2 != null));
-        Assert.Equal("P-7", host.Excel.Cell(4, 1).Value2);
+        // Split in two, the second line would ask "Replace?".
+        Assert.Null(AnswerMessage(() => PumpUntil(() => host.Excel.Cell(4, 1).Value2 != null), "No"));
+        Assert.Equal("P-7\r\nRack 4", host.Excel.Cell(4, 1).Value2);
     });
 
     [Fact]
