@@ -33,9 +33,9 @@ public sealed class LicenseManager
     /// <param name="utcNow">Clock; null uses <see cref="DateTime.UtcNow"/>.</param>
     /// <param name="hardwareId">This machine's id; null uses <see cref="HardwareId.Current"/>.</param>
     /// <param name="startTrial">
-    /// True where first use begins (the add-in's gate and the settings page): with no trial on
-    /// record, the trial is started and recorded. False only reads, so a machine with no trial
-    /// reads as not activated.
+    /// True where first use begins (the add-in's gate, the result window's lookup, the license
+    /// window and the settings page): with no trial on record, the trial is started and recorded.
+    /// False only reads, so a machine with no trial reads as not activated.
     /// </param>
     public LicenseManager(
         string settingsDirectory,

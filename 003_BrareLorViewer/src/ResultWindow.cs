@@ -721,9 +721,10 @@ namespace BrareLor.Viewer
         {
             try
             {
-                // The settings form runs in the same executable, started with a switch, and not in
-                // this process.
-                string self = Process.GetCurrentProcess().MainModule?.FileName;
+                // The settings form runs in the viewer's executable, started with a switch, and not in
+                // this process. Inside Excel this window runs in Excel's process, so the viewer is
+                // found by the assembly that holds this window.
+                string self = typeof(ResultWindow).Assembly.Location;
                 if (string.IsNullOrEmpty(self)) return;
 
                 // Settings opens on the page of the lookup being used.
@@ -1008,9 +1009,10 @@ namespace BrareLor.Viewer
         private bool EnforceLicense()
         {
             // An empty string from LicenseAccess.Check means allowed. Any other text is the reason
-            // shown to the user.
+            // shown to the user. The window's first lookup is a first use, so it starts the trial
+            // when none is on record.
             return ApplyLicenseDecision(LicenseAccess.Check(
-                                            () => new LicenseManager(BrareLorSettings.SettingsDirectory).GetState()));
+                                            () => new LicenseManager(BrareLorSettings.SettingsDirectory, null, null, null, true).GetState()));
         }
 
         private bool ApplyLicenseDecision(string message)
@@ -1045,9 +1047,10 @@ namespace BrareLor.Viewer
                 return;
             }
 
-            // Columns are rebuilt from the result's header names with the configured labels
-            // applied, and widths and colours are matched by those displayed names.
-            BuildColumns(LookupQueryBuilder.ApplyLabels(result.Columns, _settings.LookupColumnLabels));
+            // Columns are rebuilt from the result's header names with the labels of the lookup
+            // that ran applied, and widths and colours are matched by those displayed names.
+            LookupProfileEntry profile = FindActiveProfile();
+            BuildColumns(LookupQueryBuilder.ApplyLabels(result.Columns, profile != null ? profile.ColumnLabels : _settings.LookupColumnLabels));
 
             // Each source row is wrapped so the column bindings "[0]", "[1]" and so on index into
             // it by position.

@@ -555,17 +555,17 @@ namespace BrareLor.Viewer
         private void OnProfileSelected(object sender, SelectionChangedEventArgs e)
         {
             // The list is refilled inside a fill; the selection changes that raises are not the
-            // user picking another lookup.
+            // user picking another lookup. Picking a row only captures pending edits: the lookup
+            // editor sets _editor.Editing, which Test connection reads as "a lookup is being edited".
             if (_editor.Suspended) return;
             CaptureProfileEdits();
+        }
+
+        /// <summary>The row picked in the Lookups list, which Rename, Duplicate and Delete act on.</summary>
+        private LookupProfileEntry PickedProfile()
+        {
             int index = _profileList.SelectedIndex;
-            if (index < 0 || index >= _profiles.Count)
-            {
-                _editor.Editing = null;
-                return;
-            }
-            _editor.Editing = _profiles[index];
-            ShowProfile(_editor.Editing);
+            return index >= 0 && index < _profiles.Count ? _profiles[index] : null;
         }
 
         private void OnProfileConnectionChanged(object sender, SelectionChangedEventArgs e)
@@ -593,7 +593,7 @@ namespace BrareLor.Viewer
 
         private void OnRenameProfile(object sender, RoutedEventArgs e)
         {
-            LookupProfileEntry profile = _editor.Editing;
+            LookupProfileEntry profile = PickedProfile();
             if (profile == null) return;
             string typed = BrareLorDialog.Prompt(this, "Lookups", "Rename lookup", "The panel's menu lists the lookup by this name.", profile.Name);
             // A blank name or Cancel keeps the old name.
@@ -610,7 +610,7 @@ namespace BrareLor.Viewer
         private void OnDuplicateProfile(object sender, RoutedEventArgs e)
         {
             CaptureProfileEdits();
-            LookupProfileEntry source = _editor.Editing;
+            LookupProfileEntry source = PickedProfile();
             if (source == null) return;
             LookupProfileEntry copy = source.Clone();
             copy.Name = LookupProfileEntry.UniqueName(source.Name + " copy", _profiles, null);
@@ -622,7 +622,7 @@ namespace BrareLor.Viewer
 
         private void OnDeleteProfile(object sender, RoutedEventArgs e)
         {
-            LookupProfileEntry profile = _editor.Editing;
+            LookupProfileEntry profile = PickedProfile();
             if (profile == null || _profiles.Count == 0) return;
             bool confirmed = BrareLorDialog.Confirm(this, "Lookups", "Delete this lookup?",
                 "“" + profile.Name + "” will be removed.", "Delete", "Cancel", null);
