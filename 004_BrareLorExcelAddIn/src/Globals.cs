@@ -501,11 +501,11 @@ namespace BrareLor.ExcelAddIn
 
                 if (uiContext != null)
                 {
-                    uiContext.Post(_ => ApplyContextMenuSettings(), null);
+                    uiContext.Post(_ => ApplySettingsAfterWrite(), null);
                 }
                 else
                 {
-                    ApplyContextMenuSettings();
+                    ApplySettingsAfterWrite();
                 }
             }
             catch
