@@ -48,9 +48,7 @@ namespace BrareLor.Core
                 return DataSourceKind.PostgreSql;
             }
 
-            // This compares the raw stored string, not the space-stripped one, so " Firebird" or
-            // "Fire bird" falls back to MySql.
-            return string.Equals(stored, "Firebird", StringComparison.OrdinalIgnoreCase)
+            return normalized.Equals("Firebird", StringComparison.OrdinalIgnoreCase)
                 ? DataSourceKind.Firebird
                 : DataSourceKind.MySql;
         }

@@ -130,7 +130,7 @@ public static class SqlIdentifier
                     }
 
                     // Quoted parts keep their spaces exactly; bare parts are trimmed.
-                    string raw = character is '"' or '[' ? part.ToString() : part.ToString().Trim();
+                    string raw = character == '"' || (character == '[' && kind == DataSourceKind.SqlServer) ? part.ToString() : part.ToString().Trim();
                     // Each part is quoted again from its raw text, so the output never contains
                     // the user's own delimiters.
                     parts.Add(Quote(raw, kind));

@@ -11,7 +11,7 @@ public sealed class CoreRulesTests
     [InlineData("SQL Server", DataSourceKind.SqlServer)]
     [InlineData("Postgre SQL", DataSourceKind.PostgreSql)]
     [InlineData("FIREBIRD", DataSourceKind.Firebird)]
-    [InlineData("Fire bird", DataSourceKind.MySql)]
+    [InlineData("Fire bird", DataSourceKind.Firebird)]
     [InlineData(null, DataSourceKind.MySql)]
     public void ParseKindReadsStoredSpellings(string? stored, DataSourceKind expected)
     {

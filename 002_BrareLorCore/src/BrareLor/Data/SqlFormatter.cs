@@ -257,9 +257,11 @@ namespace BrareLor.Data
 
                 if (c == '\'' || c == '"' || c == '`')
                 {
-                    FlushWord();
+                    // A prefix written against the quote, as in N'text' or E'text', stays on the
+                    // literal, so no space comes between them.
+                    StringBuilder literal = new StringBuilder(word.ToString());
+                    word.Length = 0;
                     char quote = c;
-                    StringBuilder literal = new StringBuilder();
                     literal.Append(c);
                     i++;
                     for (; i < sql.Length; i++)
