@@ -834,13 +834,12 @@ namespace BrareLor.Viewer
             _grid.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             _grid.MouseDoubleClick += OnGridDoubleClick;
 
-            // Class handlers are registered for every DataGridColumnHeader in the process, not
-            // just this grid's. The handlers therefore check that the header sits inside _grid.
-            // Each call to ConfigureGrid adds another registration.
-            EventManager.RegisterClassHandler(typeof(DataGridColumnHeader), SizeChangedEvent, new SizeChangedEventHandler(OnColumnHeaderSizeChanged));
-            // handledEventsToo is true, so the right-click reaches the colour menu even when the
+            // The handlers go on this grid's own header style, so they reach only its headers and
+            // go with the window.
+            _grid.ColumnHeaderStyle.Setters.Add(new EventSetter(SizeChangedEvent, new SizeChangedEventHandler(OnColumnHeaderSizeChanged)));
+            // HandledEventsToo is true, so the right-click reaches the colour menu even when the
             // header has already handled it.
-            EventManager.RegisterClassHandler(typeof(DataGridColumnHeader), PreviewMouseRightButtonDownEvent, new MouseButtonEventHandler(OnColumnHeaderRightClick), true);
+            _grid.ColumnHeaderStyle.Setters.Add(new EventSetter(PreviewMouseRightButtonDownEvent, new MouseButtonEventHandler(OnColumnHeaderRightClick)) { HandledEventsToo = true });
         }
 
         private void OnGridDoubleClick(object sender, MouseButtonEventArgs e)
@@ -1567,8 +1566,7 @@ namespace BrareLor.Viewer
         private void OnColumnHeaderRightClick(object sender, MouseButtonEventArgs e)
         {
             DataGridColumnHeader header = sender as DataGridColumnHeader;
-            // Headers in other DataGrids also reach this class handler, so anything outside _grid
-            // is ignored.
+            // Anything outside _grid is ignored.
             if (header == null || !IsVisualWithin(header, _grid)) return;
 
             string name = header.Column?.Header as string;

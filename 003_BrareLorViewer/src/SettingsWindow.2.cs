@@ -382,9 +382,10 @@ namespace BrareLor.Viewer
             // A column is either chosen or available, never both; the case-insensitive check keeps
             // "Name" out of the available list when "NAME" is chosen.
             foreach (string column in available) if (!chosen.Any(c => string.Equals(c, column, StringComparison.OrdinalIgnoreCase))) _availableColumns.Items.Add(column);
-            // With nothing marked yet, the saved lookup setting is tried; if that column is gone
-            // too, the first chosen column becomes the search column.
-            MarkSearchColumn(search.Length > 0 ? search : _settings.LookupSearchColumn);
+            // With nothing marked yet, the edited lookup's own setting is tried (the global one when
+            // no lookup is edited); if that column is gone too, the first chosen column becomes the
+            // search column.
+            MarkSearchColumn(search.Length > 0 ? search : _editor.Editing != null ? _editor.Editing.SearchColumn : _settings.LookupSearchColumn);
             // Sorts on columns that no longer exist are dropped before being reapplied, and
             // ApplySorts numbers the rest 1, 2, 3 in their old order.
             ApplySorts(LookupEditorState.JoinSorts(LookupEditorState.KeepSortsFor(sorts, ChosenColumnNames())));
@@ -506,7 +507,8 @@ namespace BrareLor.Viewer
         private void LoadConnections()
         {
             // Editing works on clones, so the stored settings stay unchanged until they are saved.
-            if (_connections.Count == 0)
+            // They are cloned the first time only, so deleting every entry is not undone.
+            if (_connections.Count == 0 && !_connectionsLoaded)
                 foreach (ConnectionEntry entry in _settings.Connections)
                     _connections.Add(entry.Clone());
             // With no saved connections at all, one entry is built from the single-connection
