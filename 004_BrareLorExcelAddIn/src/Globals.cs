@@ -131,8 +131,10 @@ namespace BrareLor.ExcelAddIn
             {
                 if (settings.UseTaskPane)
                 {
-                    ShowLookupPane(string.Empty);
-                    return;
+                    if (ShowLookupPane(string.Empty))
+                    {
+                        return;
+                    }
                 }
 
                 if (settings.ViewerOpenEmptyWindow)

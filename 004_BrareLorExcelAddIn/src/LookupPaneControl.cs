@@ -198,8 +198,8 @@ namespace BrareLor.ExcelAddIn
 
         /// <summary>
         /// Full teardown. It detaches every handler, empties the visual tree and drops all
-        /// subscribers. The DataGridColumnHeader class handlers added in ConfigureGrid are
-        /// class-wide and are not removed here; they are filtered per instance by IsVisualWithin.
+        /// subscribers. The DataGridColumnHeader handlers added in ConfigureGrid sit on this grid's
+        /// header style and go with it.
         /// </summary>
         public void Dispose()
         {
@@ -413,6 +413,7 @@ namespace BrareLor.ExcelAddIn
                 BuildColumns(result.Headers);
                 PaneFooterText.NumberRows(result.Rows);
                 _grid.ItemsSource = result.Rows;
+                StopSpinner();
                 _messagePanel.Visibility = Visibility.Collapsed;
                 ScrollToTop();
             }
@@ -1243,17 +1244,17 @@ namespace BrareLor.ExcelAddIn
             _grid.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
             _grid.MouseDoubleClick += OnGridMouseDoubleClick;
             _grid.KeyDown += OnGridKeyDown;
-            // Class handlers apply to every DataGridColumnHeader in the process and cannot be
-            // unregistered. Both handlers therefore check that the header belongs to this grid.
-            EventManager.RegisterClassHandler(
-                typeof(DataGridColumnHeader),
+            // Both handlers go on this grid's own header style, so they reach only its headers and
+            // go with the pane.
+            _grid.ColumnHeaderStyle.Setters.Add(new EventSetter(
                 FrameworkElement.SizeChangedEvent,
-                new SizeChangedEventHandler(OnColumnHeaderSizeChanged));
-            EventManager.RegisterClassHandler(
-                typeof(DataGridColumnHeader),
+                new SizeChangedEventHandler(OnColumnHeaderSizeChanged)));
+            _grid.ColumnHeaderStyle.Setters.Add(new EventSetter(
                 UIElement.PreviewMouseRightButtonDownEvent,
-                new MouseButtonEventHandler(OnColumnHeaderRightClick),
-                true);
+                new MouseButtonEventHandler(OnColumnHeaderRightClick))
+            {
+                HandledEventsToo = true
+            });
         }
 
         /// <summary>
@@ -1351,6 +1352,13 @@ namespace BrareLor.ExcelAddIn
         private void OnGridMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             RememberClickedCell(e.OriginalSource as DependencyObject);
+            // A double-click on a header, its divider, a scroll bar or empty space finds no cell
+            // and writes nothing.
+            if (FindVisualParent<DataGridCell>(e.OriginalSource as DependencyObject) == null)
+            {
+                return;
+            }
+
             Raise(WriteToSheetRequested);
         }
 

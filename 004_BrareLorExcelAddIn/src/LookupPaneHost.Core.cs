@@ -80,10 +80,11 @@ internal sealed partial class LookupPaneHost : UserControl
         }
 
         string trimmed = (value ?? string.Empty).Trim();
-        // Compared with the value already looked up, not the pending one, so going back to the
-        // shown value before the timer fires leaves the debounce running.
+        // Compared with the value already looked up, not the pending one; going back to the shown
+        // value before the timer fires stops the pending lookup of the cell left behind.
         if (string.Equals(trimmed, _currentValue, StringComparison.Ordinal))
         {
+            _debounce.Stop();
             return;
         }
 
