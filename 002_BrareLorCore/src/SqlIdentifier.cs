@@ -89,7 +89,8 @@ public static class SqlIdentifier
                     char character = source[index];
                     // Brackets are only delimiters on SQL Server; on PostgreSQL a leading '[' is
                     // part of a bare name.
-                    if (character == '"' || (character == '[' && kind == DataSourceKind.SqlServer))
+                    bool quoted = character == '"' || (character == '[' && kind == DataSourceKind.SqlServer);
+                    if (quoted)
                     {
                         char closing = character == '[' ? ']' : '"';
                         index++;
@@ -130,7 +131,7 @@ public static class SqlIdentifier
                     }
 
                     // Quoted parts keep their spaces exactly; bare parts are trimmed.
-                    string raw = character == '"' || (character == '[' && kind == DataSourceKind.SqlServer) ? part.ToString() : part.ToString().Trim();
+                    string raw = quoted ? part.ToString() : part.ToString().Trim();
                     // Each part is quoted again from its raw text, so the output never contains
                     // the user's own delimiters.
                     parts.Add(Quote(raw, kind));

@@ -1351,10 +1351,11 @@ namespace BrareLor.ExcelAddIn
         /// </summary>
         private void OnGridMouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            RememberClickedCell(e.OriginalSource as DependencyObject);
+            DataGridCell cell = FindVisualParent<DataGridCell>(e.OriginalSource as DependencyObject);
+            RememberClickedCell(cell);
             // A double-click on a header, its divider, a scroll bar or empty space finds no cell
             // and writes nothing.
-            if (FindVisualParent<DataGridCell>(e.OriginalSource as DependencyObject) == null)
+            if (cell == null)
             {
                 return;
             }
