@@ -167,7 +167,7 @@ public sealed class FirebirdLookupDataSource : ILookupDataSource
         command.CommandTimeout = Clamp(request.TimeoutSeconds, 1, 120);
         // The cell value is always bound as VARCHAR. Against a numeric or date column the server
         // may then raise a conversion error, which Describe maps to NotComparable.
-        command.Parameters.Add("@value", FbDbType.VarChar).Value = built.Value;
+        command.Parameters.Add(LookupQueryBuilder.ValueParameter, FbDbType.VarChar).Value = built.Value;
 
         try
         {

@@ -127,7 +127,7 @@ public sealed class MySqlLookupDataSource : ILookupDataSource
         // The request timeout is forced into 1..120 seconds; for example, 0 becomes 1 and 300
         // becomes 120.
         command.CommandTimeout = Clamp(request.TimeoutSeconds, 1, 120);
-        command.Parameters.AddWithValue("@value", built.Value);
+        command.Parameters.AddWithValue(LookupQueryBuilder.ValueParameter, built.Value);
 
         try
         {

@@ -106,7 +106,7 @@ public sealed class ServerLookupDataSource : ILookupDataSource
 
         DbParameter parameter = command.CreateParameter();
         // The SQL from LookupQueryBuilder is expected to refer to this parameter name.
-        parameter.ParameterName = "@value";
+        parameter.ParameterName = LookupQueryBuilder.ValueParameter;
         parameter.Value = built.Value;
         // A varchar bound without an explicit type is inferred as text by the server, so
         // comparing it against a numeric or date column fails before any row is read.
