@@ -161,7 +161,7 @@ namespace BrareLor.Core
                 // SQL Server (T-SQL) treats "[" as the start of a bracketed character-class
                 // pattern even inside LIKE ... ESCAPE '!', so it is escaped as well.
                 // PostgreSQL's LIKE has no such class syntax: "[" is an ordinary character,
-                // and escaping it would have added a stray "!" characters to matches.
+                // and escaping it would add a stray "!" to the pattern.
                 if (kind == DataSourceKind.SqlServer)
                     escaped = escaped.Replace("[", "![");
 

@@ -37,7 +37,7 @@ public static class PaneDisplayState
         return string.Join(";", parts);
     }
 
-    public static bool ShouldCarryForward(string? mine) => !string.IsNullOrWhiteSpace(mine);
+    public static bool ShouldCarryForward(string? stored) => !string.IsNullOrWhiteSpace(stored);
 
     public static bool SameLookup(string? left, string? right)
     {

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
-using BrareLor.Core;
 using NpgsqlTypes;
 
 namespace BrareLor.Core;
@@ -207,7 +206,8 @@ public sealed class ServerLookupDataSource : ILookupDataSource
     }
 
     /// <summary>
-    /// Opened closed and then disposed here on failure, so a half-open connection is never leaked.
+    /// Created closed, opened here and disposed here on failure, so a half-open connection is never
+    /// leaked.
     /// </summary>
     private async Task<DbConnection> OpenAsync(CancellationToken cancellationToken)
     {
