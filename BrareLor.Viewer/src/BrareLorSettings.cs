@@ -126,7 +126,7 @@ namespace BrareLor.Viewer {
                 "ActiveConnectionName=" + (ActiveConnectionName ?? "Default"),
                 "DataSourceKind=" + NormalizeChoice(DataSourceKind, "MySQL"),
                 "ConnectionHost=" + (ConnectionHost ?? string.Empty),
-                "ConnectionPort=" + BrareLor.Viewer.Shims.MathCompat.Clamp(ConnectionPort, 1, 65535).ToString(),
+                "ConnectionPort=" + BrareLor.Core.FrameworkPolyfills.Clamp(ConnectionPort, 1, 65535).ToString(),
                 "ConnectionDatabase=" + (ConnectionDatabase ?? string.Empty),
                 "ConnectionUser=" + (ConnectionUser ?? string.Empty),
                 "ConnectionPassword=" + SettingsSecret.Protect(ConnectionPassword),
@@ -141,8 +141,8 @@ namespace BrareLor.Viewer {
                 "LookupQueryMode=" + NormalizeChoice(LookupQueryMode, "Simple"),
                 "LookupQueryText=" + SettingsSecret.EncodeMultiline(LookupQueryText),
                 "LookupMatchMode=" + NormalizeChoice(LookupMatchMode, "Exact"),
-                "LookupLimit=" + BrareLor.Viewer.Shims.MathCompat.Clamp(LookupLimit, 1, 500).ToString(),
-                "CommandTimeoutSeconds=" + BrareLor.Viewer.Shims.MathCompat.Clamp(CommandTimeoutSeconds, 1, MinPaneHeight).ToString(),
+                "LookupLimit=" + BrareLor.Core.FrameworkPolyfills.Clamp(LookupLimit, 1, 500).ToString(),
+                "CommandTimeoutSeconds=" + BrareLor.Core.FrameworkPolyfills.Clamp(CommandTimeoutSeconds, 1, MinPaneHeight).ToString(),
                 "ViewerKeepOnTop=" + ViewerKeepOnTop.ToString(),
                 "ViewerRestorePosition=" + ViewerRestorePosition.ToString(),
                 "ViewerSaveColumnWidths=" + ViewerSaveColumnWidths.ToString(),
@@ -157,10 +157,10 @@ namespace BrareLor.Viewer {
                 "UseTaskPane=" + UseTaskPane.ToString(),
                 "PaneFollowSelection=" + PaneFollowSelection.ToString(),
                 "PaneLookupTrigger=" + NormalizePaneLookupTrigger(PaneLookupTrigger),
-                "PaneWidth=" + BrareLor.Viewer.Shims.MathCompat.Clamp(PaneWidth, MinPaneWidth, MaxPaneWidth).ToString(),
+                "PaneWidth=" + BrareLor.Core.FrameworkPolyfills.Clamp(PaneWidth, MinPaneWidth, MaxPaneWidth).ToString(),
                 "PaneDock=" + NormalizeChoice(PaneDock, "Right"),
-                "PaneHeight=" + BrareLor.Viewer.Shims.MathCompat.Clamp(PaneHeight, MinPaneHeight, MaxPaneHeight).ToString(),
-                "PaneTableLeftOffset=" + BrareLor.Viewer.Shims.MathCompat.Clamp(PaneTableLeftOffset, 0, MaxPaneTableLeftOffset).ToString(),
+                "PaneHeight=" + BrareLor.Core.FrameworkPolyfills.Clamp(PaneHeight, MinPaneHeight, MaxPaneHeight).ToString(),
+                "PaneTableLeftOffset=" + BrareLor.Core.FrameworkPolyfills.Clamp(PaneTableLeftOffset, 0, MaxPaneTableLeftOffset).ToString(),
                 "ReadOnlyMode=" + ReadOnlyMode.ToString(),
                 "ProtectSecrets=" + ProtectSecrets.ToString(),
                 "RequireLicenseForLookup=" + RequireLicenseForLookup.ToString(),
@@ -278,7 +278,7 @@ namespace BrareLor.Viewer {
             } else if (String.Equals(key, "ConnectionPort", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    ConnectionPort = BrareLor.Viewer.Shims.MathCompat.Clamp(parsed, 1, 65535);
+                    ConnectionPort = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, 1, 65535);
                 }
             } else if (String.Equals(key, "ConnectionDatabase", StringComparison.OrdinalIgnoreCase)) {
                 ConnectionDatabase = value;
@@ -325,12 +325,12 @@ namespace BrareLor.Viewer {
             } else if (String.Equals(key, "LookupLimit", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    LookupLimit = BrareLor.Viewer.Shims.MathCompat.Clamp(parsed, 1, 500);
+                    LookupLimit = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, 1, 500);
                 }
             } else if (String.Equals(key, "CommandTimeoutSeconds", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    CommandTimeoutSeconds = BrareLor.Viewer.Shims.MathCompat.Clamp(parsed, 1, MinPaneHeight);
+                    CommandTimeoutSeconds = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, 1, MinPaneHeight);
                 }
             } else if (String.Equals(key, "ViewerKeepOnTop", StringComparison.OrdinalIgnoreCase)) {
                 bool parsed;
@@ -395,19 +395,19 @@ namespace BrareLor.Viewer {
             } else if (String.Equals(key, "PaneWidth", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    PaneWidth = BrareLor.Viewer.Shims.MathCompat.Clamp(parsed, MinPaneWidth, MaxPaneWidth);
+                    PaneWidth = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, MinPaneWidth, MaxPaneWidth);
                 }
             } else if (String.Equals(key, "PaneDock", StringComparison.OrdinalIgnoreCase)) {
                 PaneDock = String.IsNullOrWhiteSpace(value) ? PaneDock : value;
             } else if (String.Equals(key, "PaneHeight", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    PaneHeight = BrareLor.Viewer.Shims.MathCompat.Clamp(parsed, MinPaneHeight, MaxPaneHeight);
+                    PaneHeight = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, MinPaneHeight, MaxPaneHeight);
                 }
             } else if (String.Equals(key, "PaneTableLeftOffset", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    PaneTableLeftOffset = BrareLor.Viewer.Shims.MathCompat.Clamp(parsed, 0, MaxPaneTableLeftOffset);
+                    PaneTableLeftOffset = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, 0, MaxPaneTableLeftOffset);
                 }
             } else if (String.Equals(key, "ReadOnlyMode", StringComparison.OrdinalIgnoreCase)) {
                 bool parsed;

@@ -1,8 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BrareLor.Core;
-using BrareLor.Viewer.Shims;
 
 namespace BrareLor.Viewer;
 
@@ -102,7 +102,7 @@ internal static class SettingsText
             // The date gets a day count only while the status is Trial or Active; a negative
             // DaysRemaining shows as 0, and only exactly 1 uses the singular "day".
             return state.Status is LicenseStatus.Trial or LicenseStatus.Active
-                ? date + " - " + MathCompat.Max(0, state.DaysRemaining).ToString(CultureInfo.InvariantCulture) + (state.DaysRemaining == 1 ? " day left" : " days left")
+                ? date + " - " + Math.Max(0, state.DaysRemaining).ToString(CultureInfo.InvariantCulture) + (state.DaysRemaining == 1 ? " day left" : " days left")
                 : date;
         }
 
@@ -121,7 +121,7 @@ internal static class SettingsText
         {
             // A parsed value outside the range still returns true, but clamped; with min 1 and max
             // 10, "25" yields 10.
-            result = MathCompat.Clamp(result, min, max);
+            result = FrameworkPolyfills.Clamp(result, min, max);
             return true;
         }
 

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
 using BrareLor.Core;
-using BrareLor.Viewer.Shims;
 using Path = System.Windows.Shapes.Path;
 
 namespace BrareLor.Viewer
@@ -634,7 +633,7 @@ namespace BrareLor.Viewer
             _editor.Editing = null;
             RefreshProfileList();
             if (_profiles.Count > 0)
-                _profileList.SelectedIndex = MathCompat.Min(index, _profiles.Count - 1);
+                _profileList.SelectedIndex = Math.Min(index, _profiles.Count - 1);
         }
 
         /// <summary>

@@ -571,7 +571,7 @@ namespace BrareLor.Viewer
             // The stored table offset is clamped to 0..1600 on every save, so a value outside that
             // range from the panel is pulled back in. For example, -40 is saved as 0 and 2000 is
             // saved as 1600.
-            _settings.PaneTableLeftOffset = BrareLor.Viewer.Shims.MathCompat.Clamp(_settings.PaneTableLeftOffset, 0, 1600);
+            _settings.PaneTableLeftOffset = FrameworkPolyfills.Clamp(_settings.PaneTableLeftOffset, 0, 1600);
             _settings.PaneDock = ComboText(_paneDockBox);
             // These three flags are always written as true, whatever the protection check boxes
             // show.
