@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using BrareLor.Core;
-using BrareLor.Viewer.Shims;
 
 namespace BrareLor.Viewer
 {
@@ -19,7 +18,7 @@ namespace BrareLor.Viewer
             Action onClosed = null,
             Action<string> onError = null)
         {
-            if (options == null) throw new ArgumentNullExceptionShim("options");
+            if (options == null) throw new ArgumentNullException("options");
             GC.KeepAlive(typeof(Window)); // Without WPF (Mono) this fails here, where the caller reports it, not on the window's thread.
 
             Thread thread = new Thread(delegate()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrareLor.Viewer.Shims;
 
 namespace BrareLor.Viewer;
 
@@ -67,7 +66,7 @@ internal sealed class LookupEditorState
 	/// </summary>
 	public void Attach(LookupProfileEntry entry)
 	{
-		Owner = entry ?? throw new ArgumentNullExceptionShim(nameof(entry));
+		Owner = entry ?? throw new ArgumentNullException(nameof(entry));
 		// Captures go onto the profile only while Editing and Owner are the same object, so a
 		// caller that repoints Editing elsewhere blocks captures until the next Attach.
 		Editing = entry;
@@ -93,7 +92,10 @@ internal sealed class LookupEditorState
 	/// </remarks>
 	public void WhileFilling(Action fill)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(fill);
+		if (fill is null)
+		{
+			throw new ArgumentNullException(nameof(fill));
+		}
 
 		// Restoring the saved value rather than writing false keeps an outer fill suspended after
 		// an inner fill returns.
@@ -271,8 +273,15 @@ internal sealed class LookupEditorState
 		IEnumerable<(string Column, bool Descending)> sorts,
 		IReadOnlyCollection<string> shownColumns)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(sorts);
-		ArgumentNullExceptionShim.ThrowIfNull(shownColumns);
+		if (sorts is null)
+		{
+			throw new ArgumentNullException(nameof(sorts));
+		}
+
+		if (shownColumns is null)
+		{
+			throw new ArgumentNullException(nameof(shownColumns));
+		}
 
 		HashSet<string> shown = new(shownColumns, StringComparer.OrdinalIgnoreCase);
 		// Matching ignores case, like the other column lookups, and the sorts keep their given
@@ -389,7 +398,10 @@ internal sealed class LookupEditorState
 	/// </summary>
 	public static string LabelFor(string column, IReadOnlyDictionary<string, string> labels)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(labels);
+		if (labels is null)
+		{
+			throw new ArgumentNullException(nameof(labels));
+		}
 
 		// An empty stored label falls back to the column, so a header is never blank while the
 		// column has a name.
@@ -410,7 +422,10 @@ internal sealed class LookupEditorState
 		string? saved,
 		IReadOnlyList<LookupProfileEntry> profiles)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(profiles);
+		if (profiles is null)
+		{
+			throw new ArgumentNullException(nameof(profiles));
+		}
 
 		string wanted = (saved ?? string.Empty).Trim();
 		if (wanted.Length > 0)
@@ -445,7 +460,10 @@ internal sealed class LookupEditorState
 	/// </summary>
 	public static string ResolveSearchColumn(string? wanted, IReadOnlyList<string> chosen)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(chosen);
+		if (chosen is null)
+		{
+			throw new ArgumentNullException(nameof(chosen));
+		}
 
 		string name = (wanted ?? string.Empty).Trim();
 

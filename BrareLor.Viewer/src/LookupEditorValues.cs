@@ -1,5 +1,5 @@
+using System;
 using System.Globalization;
-using BrareLor.Viewer.Shims;
 
 namespace BrareLor.Viewer;
 
@@ -49,7 +49,10 @@ internal sealed record LookupEditorValues
 	/// </summary>
 	public static LookupEditorValues From(LookupProfileEntry entry)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(entry);
+		if (entry is null)
+		{
+			throw new ArgumentNullException(nameof(entry));
+		}
 
 		return new LookupEditorValues
 		{
@@ -75,7 +78,10 @@ internal sealed record LookupEditorValues
 	/// </remarks>
 	public void ApplyTo(LookupProfileEntry entry)
 	{
-		ArgumentNullExceptionShim.ThrowIfNull(entry);
+		if (entry is null)
+		{
+			throw new ArgumentNullException(nameof(entry));
+		}
 
 		entry.Table = Table;
 		entry.SearchColumn = SearchColumn;
