@@ -818,7 +818,7 @@ namespace BrareLor.Viewer
             _grid.AlternatingRowBackground = SurfaceBrush;
             _grid.BorderThickness = new Thickness(0);
             // Equal to RowHeight, which FitToContent assumes per row.
-            _grid.RowHeight = 20;
+            _grid.RowHeight = RowHeight;
             _grid.ColumnHeaderHeight = HeaderHeight;
             _grid.FontSize = 12;
             _grid.SnapsToDevicePixels = true;

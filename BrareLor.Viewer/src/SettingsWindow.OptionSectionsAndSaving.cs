@@ -471,19 +471,19 @@ namespace BrareLor.Viewer
             // Width and height are both validated even when one of them is disabled for the
             // current dock side.
             int paneWidth;
-            if (!SettingsText.TryReadInt(_paneWidthBox.Text, 320, 900, out paneWidth))
+            if (!SettingsText.TryReadInt(_paneWidthBox.Text, BrareLorSettings.MinPaneWidth, BrareLorSettings.MaxPaneWidth, out paneWidth))
             {
                 SelectNav(3);
-                _statusText.Text = "Panel width must be between " + 320 + " and " + 900 + " pixels.";
+                _statusText.Text = "Panel width must be between " + BrareLorSettings.MinPaneWidth + " and " + BrareLorSettings.MaxPaneWidth + " pixels.";
                 _statusText.Foreground = ErrorBrush;
                 return false;
             }
 
             int paneHeight;
-            if (!SettingsText.TryReadInt(_paneHeightBox.Text, 120, 600, out paneHeight))
+            if (!SettingsText.TryReadInt(_paneHeightBox.Text, BrareLorSettings.MinPaneHeight, BrareLorSettings.MaxPaneHeight, out paneHeight))
             {
                 SelectNav(3);
-                _statusText.Text = "Panel height must be between " + 120 + " and " + 600 + " pixels.";
+                _statusText.Text = "Panel height must be between " + BrareLorSettings.MinPaneHeight + " and " + BrareLorSettings.MaxPaneHeight + " pixels.";
                 _statusText.Foreground = ErrorBrush;
                 return false;
             }
@@ -571,7 +571,7 @@ namespace BrareLor.Viewer
             // The stored table offset is clamped to 0..1600 on every save, so a value outside that
             // range from the panel is pulled back in. For example, -40 is saved as 0 and 2000 is
             // saved as 1600.
-            _settings.PaneTableLeftOffset = FrameworkPolyfills.Clamp(_settings.PaneTableLeftOffset, 0, 1600);
+            _settings.PaneTableLeftOffset = FrameworkPolyfills.Clamp(_settings.PaneTableLeftOffset, 0, BrareLorSettings.MaxPaneTableLeftOffset);
             _settings.PaneDock = ComboText(_paneDockBox);
             // These three flags are always written as true, whatever the protection check boxes
             // show.

@@ -20,7 +20,7 @@ namespace BrareLor.Viewer
             ConfigureCheckBox(_showOnHomeTabBox, "Add a Lookup button to Excel's Home tab", _settings.ShowLookupOnHomeTab);
             ConfigureTextBox(_homeTabLabelBox, _settings.HomeTabLookupLabel);
             // The Home tab button label is capped at 64 characters.
-            _homeTabLabelBox.MaxLength = 64;
+            _homeTabLabelBox.MaxLength = BrareLorSettings.MaxHomeTabLabelLength;
             _homeTabLabelBox.Width = 180d;
             _homeTabLabelBox.MinWidth = 180d;
             // ConfigureCheckBox sets the initial tick before the Checked and Unchecked handlers
