@@ -973,7 +973,7 @@ namespace BrareLor.Viewer
             CancellationToken token = _inFlight.Token;
 
             // The previous result stays in the grid while searching; only the footer changes.
-            _footerLeft.Text = _value + "   ·   searching…";
+            _footerLeft.Text = _value + FooterDot + "searching…";
             _footerLeft.Foreground = MutedBrush;
             _footerRight.Text = string.Empty;
 
@@ -1061,8 +1061,8 @@ namespace BrareLor.Viewer
 
             // Example footer: "A17   ·   3 records   ·   live DB   ·   42 ms".
             string text = _value + FooterDot + result.Rows.Count.ToString(CultureInfo.InvariantCulture) + (result.Rows.Count == 1 ? " record" : " records");
-            text += "   ·   live DB   ·   " + ((int)elapsed.TotalMilliseconds).ToString(CultureInfo.InvariantCulture) + " ms";
-            if (result.Truncated) text += "   ·   result limit reached";
+            text += FooterDot + "live DB" + FooterDot + ((int)elapsed.TotalMilliseconds).ToString(CultureInfo.InvariantCulture) + " ms";
+            if (result.Truncated) text += FooterDot + "result limit reached";
 
             _footerLeft.Text = text;
             _footerLeft.Foreground = result.Truncated ? WarnBrush : MutedBrush;
