@@ -142,7 +142,7 @@ namespace BrareLor.Viewer {
                 "LookupQueryText=" + SettingsSecret.EncodeMultiline(LookupQueryText),
                 "LookupMatchMode=" + NormalizeChoice(LookupMatchMode, "Exact"),
                 "LookupLimit=" + BrareLor.Core.FrameworkPolyfills.Clamp(LookupLimit, 1, 500).ToString(),
-                "CommandTimeoutSeconds=" + BrareLor.Core.FrameworkPolyfills.Clamp(CommandTimeoutSeconds, 1, MinPaneHeight).ToString(),
+                "CommandTimeoutSeconds=" + BrareLor.Core.FrameworkPolyfills.Clamp(CommandTimeoutSeconds, 1, 120).ToString(),
                 "ViewerKeepOnTop=" + ViewerKeepOnTop.ToString(),
                 "ViewerRestorePosition=" + ViewerRestorePosition.ToString(),
                 "ViewerSaveColumnWidths=" + ViewerSaveColumnWidths.ToString(),
@@ -330,7 +330,7 @@ namespace BrareLor.Viewer {
             } else if (String.Equals(key, "CommandTimeoutSeconds", StringComparison.OrdinalIgnoreCase)) {
                 int parsed;
                 if (Int32.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) {
-                    CommandTimeoutSeconds = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, 1, MinPaneHeight);
+                    CommandTimeoutSeconds = BrareLor.Core.FrameworkPolyfills.Clamp(parsed, 1, 120);
                 }
             } else if (String.Equals(key, "ViewerKeepOnTop", StringComparison.OrdinalIgnoreCase)) {
                 bool parsed;

@@ -410,7 +410,7 @@ namespace BrareLor.Viewer
                                {
                                    Orientation = Orientation.Horizontal,
                                    VerticalAlignment = VerticalAlignment.Center,
-                                   Margin = new Thickness(ColorSwatchSize, 0, 0, 0),
+                                   Margin = new Thickness(14, 0, 0, 0),
                                    ToolTip = "BrareLor only ever reads. No lookup can change the database."
                                };
 
