@@ -627,10 +627,10 @@ namespace BrareLor.Viewer
             if (profile == null) return;
 
             // A maximised window saves its restore bounds rather than its maximised size.
-            Rect level = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
+            Rect bounds = WindowState == WindowState.Normal ? new Rect(Left, Top, Width, Height) : RestoreBounds;
             // Stored as "width x height" with invariant digits and at most one decimal, for
             // example "612.5x340".
-            profile.WindowSize = level.Width.ToString("0.#", CultureInfo.InvariantCulture) + "x" + level.Height.ToString("0.#", CultureInfo.InvariantCulture);
+            profile.WindowSize = bounds.Width.ToString("0.#", CultureInfo.InvariantCulture) + "x" + bounds.Height.ToString("0.#", CultureInfo.InvariantCulture);
         }
 
         // Each lookup opens at the height it was last left at.
@@ -1184,8 +1184,8 @@ namespace BrareLor.Viewer
             wanted = Math.Max(MinWindowWidth, Math.Min(wanted, work.Width - 80));
 
             // Rows up to the scroll limit, plus header, footer and frame.
-            double rows = Math.Min(_result.Rows.Count, MaxRowsBeforeScroll) * RowHeight + HeaderHeight + 66;
-            rows = Math.Max(MinWindowHeight, Math.Min(rows, work.Height - 80));
+            double contentHeight = Math.Min(_result.Rows.Count, MaxRowsBeforeScroll) * RowHeight + HeaderHeight + 66;
+            contentHeight = Math.Max(MinWindowHeight, Math.Min(contentHeight, work.Height - 80));
 
             // The restored width is kept only on the very first fit. From then on the width
             // follows each result.
@@ -1196,7 +1196,7 @@ namespace BrareLor.Viewer
             if (restored) return;
 
             // The height the active lookup was last left at wins over the content height.
-            Height = _storedHeight.HasValue ? Math.Max(MinWindowHeight, Math.Min(_storedHeight.Value, work.Height - 80)) : rows;
+            Height = _storedHeight.HasValue ? Math.Max(MinWindowHeight, Math.Min(_storedHeight.Value, work.Height - 80)) : contentHeight;
 
             if (_hasRestoredPosition)
             {

@@ -497,9 +497,9 @@ namespace BrareLor.Viewer
                 }
             };
             editorButtons.Children.Add(saveButton);
-            Button okButton = CreateButton("Done", true);
-            okButton.IsDefault = true;
-            okButton.Click += (_, _) =>
+            Button doneButton = CreateButton("Done", true);
+            doneButton.IsDefault = true;
+            doneButton.Click += (_, _) =>
             {
                 CaptureProfileEdits();
                 // Done never closes while anything is unsaved. The user has to save or cancel
@@ -511,7 +511,7 @@ namespace BrareLor.Viewer
                 }
                 editor.Close();
             };
-            editorButtons.Children.Add(okButton);
+            editorButtons.Children.Add(doneButton);
             footerEditor.Child = editorButtons;
             Grid.SetRow(footerEditor, 1);
             outer.Children.Add(footerEditor);
