@@ -732,8 +732,7 @@ namespace BrareLor.Viewer
                 // Embedded double quotes in the lookup name are escaped so the name stays one
                 // argument.
                 string arguments = string.IsNullOrWhiteSpace(active) ? "--settings" : "--settings --profile \"" + active.Replace("\"", "\\\"") + "\"";
-                ProcessStartInfo info = new ProcessStartInfo(self, arguments) { UseShellExecute = true };
-                Process.Start(info);
+                Process.Start(new ProcessStartInfo(self, arguments) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
@@ -1053,8 +1052,7 @@ namespace BrareLor.Viewer
 
             // Each source row is wrapped so the column bindings "[0]", "[1]" and so on index into
             // it by position.
-            List<ResultRow> rows = result.Rows.Select(row => new ResultRow(row)).ToList();
-            _grid.ItemsSource = rows;
+            _grid.ItemsSource = result.Rows.Select(row => new ResultRow(row)).ToList();
             _spinner.Visibility = Visibility.Collapsed;
             _messagePanel.Visibility = Visibility.Collapsed;
             ScrollToTop();

@@ -625,8 +625,7 @@ namespace BrareLor.Viewer
 
             // Fresh defaults are saved and the window closes without calling TrySave, so any edits
             // in the window are discarded.
-            BrareLorSettings defaults = new BrareLorSettings();
-            defaults.Save();
+            new BrareLorSettings().Save();
             Close();
         }
 

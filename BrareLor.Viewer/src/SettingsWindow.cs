@@ -727,11 +727,10 @@ namespace BrareLor.Viewer
             sortMark.SetValue(TextBlock.TextAlignmentProperty, TextAlignment.Center);
             sortMark.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             sortMark.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            Binding activeBrush = new Binding("IsSorted")
+            sortMark.SetBinding(TextBlock.ForegroundProperty, new Binding("IsSorted")
             {
                 Converter = new BoolToBrushConverter(AccentBrush, MutedBrush),
-            };
-            sortMark.SetBinding(TextBlock.ForegroundProperty, activeBrush);
+            });
             sortMark.SetBinding(TextBlock.FontWeightProperty, new Binding("IsSorted")
             {
                 Converter = new BoolToWeightConverter(),
