@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using BrareLor.Core;
 
 namespace BrareLor.Viewer;
 
@@ -92,10 +93,7 @@ internal sealed class LookupEditorState
 	/// </remarks>
 	public void WhileFilling(Action fill)
 	{
-		if (fill is null)
-		{
-			throw new ArgumentNullException(nameof(fill));
-		}
+		GuardArg.ThrowIfNull(fill);
 
 		// Restoring the saved value rather than writing false keeps an outer fill suspended after
 		// an inner fill returns.
@@ -273,15 +271,8 @@ internal sealed class LookupEditorState
 		IEnumerable<(string Column, bool Descending)> sorts,
 		IReadOnlyCollection<string> shownColumns)
 	{
-		if (sorts is null)
-		{
-			throw new ArgumentNullException(nameof(sorts));
-		}
-
-		if (shownColumns is null)
-		{
-			throw new ArgumentNullException(nameof(shownColumns));
-		}
+		GuardArg.ThrowIfNull(sorts);
+		GuardArg.ThrowIfNull(shownColumns);
 
 		HashSet<string> shown = new(shownColumns, StringComparer.OrdinalIgnoreCase);
 		// Matching ignores case, like the other column lookups, and the sorts keep their given
@@ -398,10 +389,7 @@ internal sealed class LookupEditorState
 	/// </summary>
 	public static string LabelFor(string column, IReadOnlyDictionary<string, string> labels)
 	{
-		if (labels is null)
-		{
-			throw new ArgumentNullException(nameof(labels));
-		}
+		GuardArg.ThrowIfNull(labels);
 
 		// An empty stored label falls back to the column, so a header is never blank while the
 		// column has a name.
@@ -422,10 +410,7 @@ internal sealed class LookupEditorState
 		string? saved,
 		IReadOnlyList<LookupProfileEntry> profiles)
 	{
-		if (profiles is null)
-		{
-			throw new ArgumentNullException(nameof(profiles));
-		}
+		GuardArg.ThrowIfNull(profiles);
 
 		string wanted = (saved ?? string.Empty).Trim();
 		if (wanted.Length > 0)
@@ -460,10 +445,7 @@ internal sealed class LookupEditorState
 	/// </summary>
 	public static string ResolveSearchColumn(string? wanted, IReadOnlyList<string> chosen)
 	{
-		if (chosen is null)
-		{
-			throw new ArgumentNullException(nameof(chosen));
-		}
+		GuardArg.ThrowIfNull(chosen);
 
 		string name = (wanted ?? string.Empty).Trim();
 

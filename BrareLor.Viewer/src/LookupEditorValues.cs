@@ -1,5 +1,5 @@
-using System;
 using System.Globalization;
+using BrareLor.Core;
 
 namespace BrareLor.Viewer;
 
@@ -49,10 +49,7 @@ internal sealed record LookupEditorValues
 	/// </summary>
 	public static LookupEditorValues From(LookupProfileEntry entry)
 	{
-		if (entry is null)
-		{
-			throw new ArgumentNullException(nameof(entry));
-		}
+		GuardArg.ThrowIfNull(entry);
 
 		return new LookupEditorValues
 		{
@@ -78,10 +75,7 @@ internal sealed record LookupEditorValues
 	/// </remarks>
 	public void ApplyTo(LookupProfileEntry entry)
 	{
-		if (entry is null)
-		{
-			throw new ArgumentNullException(nameof(entry));
-		}
+		GuardArg.ThrowIfNull(entry);
 
 		entry.Table = Table;
 		entry.SearchColumn = SearchColumn;
