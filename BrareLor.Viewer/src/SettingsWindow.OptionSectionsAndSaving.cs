@@ -502,7 +502,7 @@ namespace BrareLor.Viewer
 
                 // The match is a case-insensitive substring check. "@VALUE" and "@value2" both
                 // pass.
-                if (query.AsSpan().Contains("@value".AsSpan(), StringComparison.OrdinalIgnoreCase) == false)
+                if (!query.AsSpan().Contains(LookupQueryBuilder.ValueParameter.AsSpan(), StringComparison.OrdinalIgnoreCase))
                 {
                     SelectNav(2);
                     SetStatus("The query must use @value where the selected cell value belongs.", ErrorBrush);
