@@ -1077,11 +1077,11 @@ namespace BrareLor.ExcelAddIn
                 width = RenderSize.Width;
             }
 
-            if (width < 220)
+            if (width < AddInSettings.MinTableVisibleWidth)
             {
-                return Math.Min(value, 1600);
+                return Math.Min(value, AddInSettings.MaxPaneTableLeftOffset);
             }
-            return PaneDisplayState.ClampOffset(value, width, 1600, 220);
+            return PaneDisplayState.ClampOffset(value, width, AddInSettings.MaxPaneTableLeftOffset, AddInSettings.MinTableVisibleWidth);
         }
 
         private void OnTableOffsetMouseDown(object sender, MouseButtonEventArgs e)
@@ -1208,7 +1208,7 @@ namespace BrareLor.ExcelAddIn
             // The profile's own offset takes priority, then the global value, with 1600 as the
             // upper limit.
             return PaneDisplayState.ReadOffset(
-                settings.FindActiveProfile()?.TableOffset, settings.PaneTableLeftOffset, 1600);
+                settings.FindActiveProfile()?.TableOffset, settings.PaneTableLeftOffset, AddInSettings.MaxPaneTableLeftOffset);
         }
 
         private void ConfigureGrid()

@@ -356,9 +356,9 @@ namespace BrareLor.ExcelAddIn
             if (IsHorizontalDock(taskPane.DockPosition))
                 return;  // left/right only
 
-            int configuredWidth = Math.Max(Math.Max(AddInSettings.Load().PaneWidth, 320), taskPane.Width);
+            int configuredWidth = Math.Max(Math.Max(AddInSettings.Load().PaneWidth, AddInSettings.MinPaneWidth), taskPane.Width);
             int desiredWidth = (int)Math.Ceiling(e.PreferredWidth);
-            desiredWidth = Math.Max(320, Math.Min(desiredWidth, configuredWidth));
+            desiredWidth = Math.Max(AddInSettings.MinPaneWidth, Math.Min(desiredWidth, configuredWidth));
 
             // Only ever grow.
             try
@@ -495,10 +495,10 @@ namespace BrareLor.ExcelAddIn
             try
             {
                 if (IsHorizontalDock(taskPane.DockPosition))
-                    settings.PaneHeight = Math.Max(120, Math.Min(taskPane.Height, 600));
+                    settings.PaneHeight = Math.Max(AddInSettings.MinPaneHeight, Math.Min(taskPane.Height, AddInSettings.MaxPaneHeight));
                 else
                 {
-                    settings.PaneWidth = Math.Max(320, Math.Min(taskPane.Width, 900));
+                    settings.PaneWidth = Math.Max(AddInSettings.MinPaneWidth, Math.Min(taskPane.Width, AddInSettings.MaxPaneWidth));
                     lastSeenPaneWidthSetting = settings.PaneWidth;
                 }
                 settings.Save();
