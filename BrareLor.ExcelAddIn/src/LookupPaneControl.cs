@@ -83,7 +83,7 @@ namespace BrareLor.ExcelAddIn
         private static readonly Brush WarnBrush = Freeze("#8A5B00");      // "1st of N"
         private static readonly Brush SelectedBrush = Freeze("#C9E6EF");  // Solid cell prints opaque on white
         private static readonly Brush OverlayBrush = Freeze("#F2FFFFFF"); // Empty/Error overlay panel
-        private static readonly Brush DotBrush = Freeze("#266C87");       // Spinner dots
+        private static readonly Brush DotBrush = Freeze(AccentHex);       // Spinner dots
         private static readonly Brush GripDotBrush = Freeze("#6B7F8C");   // Splitter grip dots (between Muted and Line)
         private static readonly Brush MenuInkBrush = Freeze("#1F2933");
         private static readonly Brush MenuMutedBrush = Freeze("#5E6A78");
@@ -974,7 +974,7 @@ namespace BrareLor.ExcelAddIn
 
             ConfigureGrid();
             _tableFrame.BorderBrush = TableBorderBrush;
-            _tableFrame.BorderThickness = new Thickness(1);
+            _tableFrame.BorderThickness = new Thickness(FrameBorder);
             _tableFrame.CornerRadius = new CornerRadius(3);
             _tableFrame.Background = SurfaceBrush;
             _tableFrame.SnapsToDevicePixels = true;
