@@ -212,7 +212,7 @@ namespace BrareLor.ExcelAddIn
                 else if (string.Equals(key, "LookupLimit", StringComparison.OrdinalIgnoreCase))
                 { int parsed; if (int.TryParse(value, out parsed)) { settings.LookupLimit = Clamp(parsed, 1, 500); } }
                 else if (string.Equals(key, "CommandTimeoutSeconds", StringComparison.OrdinalIgnoreCase))
-                { int parsed; if (int.TryParse(value, out parsed)) { settings.CommandTimeoutSeconds = Clamp(parsed, 1, AddInSettings.MinPaneHeight); } }
+                { int parsed; if (int.TryParse(value, out parsed)) { settings.CommandTimeoutSeconds = Clamp(parsed, 1, 120); } }
                 else if (string.Equals(key, "ConnectionPort", StringComparison.OrdinalIgnoreCase))
                 { int parsed; if (int.TryParse(value, out parsed)) { settings.ConnectionPort = Clamp(parsed, 1, 65535); } }
                 else if (string.Equals(key, "ConnectionPassword", StringComparison.OrdinalIgnoreCase))

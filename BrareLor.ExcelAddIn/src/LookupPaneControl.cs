@@ -885,7 +885,7 @@ namespace BrareLor.ExcelAddIn
             Grid.SetColumn(_statusLine, 1);
             _statusRight.FontSize = 10;
             _statusRight.Foreground = MutedBrush;
-            _statusRight.Margin = new Thickness(MenuShadowGutter, 0, 0, 0);
+            _statusRight.Margin = new Thickness(12, 0, 0, 0);
             _statusRight.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(_statusRight, 2);
 
@@ -1576,7 +1576,7 @@ namespace BrareLor.ExcelAddIn
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
                 {
                     Color = Colors.Black,
-                    BlurRadius = ColorSwatchSize,
+                    BlurRadius = 14,
                     ShadowDepth = 2,
                     Direction = 270,
                     Opacity = 0.18
@@ -1950,7 +1950,7 @@ namespace BrareLor.ExcelAddIn
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
                 {
                     Color = Colors.Black,
-                    BlurRadius = ColorSwatchSize,
+                    BlurRadius = 14,
                     ShadowDepth = 2,
                     Direction = 270,
                     Opacity = 0.18
@@ -2217,7 +2217,7 @@ namespace BrareLor.ExcelAddIn
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
                 {
                     Color = Colors.Black,
-                    BlurRadius = ColorSwatchSize,
+                    BlurRadius = 14,
                     ShadowDepth = 2,
                     Direction = 270,
                     Opacity = 0.18
@@ -2338,7 +2338,7 @@ namespace BrareLor.ExcelAddIn
                 Text = isActive ? "✓" : string.Empty,
                 FontSize = 12,
                 Foreground = DisabledInkBrush,
-                Margin = new Thickness(MenuButtonSize, 0, 0, 0),
+                Margin = new Thickness(18, 0, 0, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
             Grid.SetColumn(check, 1);
@@ -2421,7 +2421,7 @@ namespace BrareLor.ExcelAddIn
             TextBlock label = new TextBlock
             {
                 Text = text,
-                FontSize = MenuShadowGutter,
+                FontSize = 12,
                 Foreground = enabled ? MenuInkBrush : DisabledInkBrush,
                 VerticalAlignment = VerticalAlignment.Center
             };
@@ -2433,7 +2433,7 @@ namespace BrareLor.ExcelAddIn
                 TextBlock scut = new TextBlock
                 {
                     Text = shortcut,
-                    FontSize = MenuShadowGutter,
+                    FontSize = 12,
                     Foreground = enabled ? MenuMutedBrush : DisabledInkBrush,
                     Margin = new Thickness(22, 0, 0, 0),
                     VerticalAlignment = VerticalAlignment.Center
@@ -2575,7 +2575,7 @@ namespace BrareLor.ExcelAddIn
                 {
                     new Setter(Control.BackgroundProperty, HeaderBrush),
                     new Setter(Control.ForegroundProperty, HeaderInkBrush),
-                    new Setter(Control.FontSizeProperty, MenuShadowGutter),
+                    new Setter(Control.FontSizeProperty, 12.0),
                     new Setter(Control.FontWeightProperty, FontWeights.SemiBold),
                     new Setter(Control.PaddingProperty, new Thickness(6, 3, 6, 3)),
                     new Setter(Control.BorderBrushProperty, HeaderRuleBrush),
