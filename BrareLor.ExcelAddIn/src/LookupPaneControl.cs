@@ -849,15 +849,13 @@ namespace BrareLor.ExcelAddIn
 
         private UIElement BuildLayout()
         {
-            Grid root = new Grid
+            return new Grid
             {
                 Background = PanelBrush,
                 SnapsToDevicePixels = true,
                 RowDefinitions = { new RowDefinition { Height = new GridLength(1, GridUnitType.Star) } },
                 Children = { BuildBody() }
             };
-
-            return root;
         }
 
         private UIElement BuildTableFooter()

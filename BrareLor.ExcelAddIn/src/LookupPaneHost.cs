@@ -134,7 +134,7 @@ internal sealed partial class LookupPaneHost
         {
             if (InvokeRequired)
             {
-                BeginInvoke((Delegate)action);
+                BeginInvoke(action);
             }
             else
             {

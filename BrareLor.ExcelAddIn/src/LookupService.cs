@@ -150,8 +150,7 @@ namespace BrareLor.ExcelAddIn
         {
             // The innermost exception usually carries the driver's own message rather than a
             // wrapper's.
-            Exception root = exception.GetBaseException();
-            return root.Message;
+            return exception.GetBaseException().Message;
         }
     }
 }

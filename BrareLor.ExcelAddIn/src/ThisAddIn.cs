@@ -618,8 +618,7 @@ namespace BrareLor.ExcelAddIn
             try
             {
                 activeCell = Application.ActiveCell;
-                CellSelectionSnapshot snapshot = ReadFirstCellSnapshot(activeCell, true);
-                RememberLookupSelection(snapshot);
+                RememberLookupSelection(ReadFirstCellSnapshot(activeCell, true));
             }
             catch (Exception)
             {
@@ -654,7 +653,7 @@ namespace BrareLor.ExcelAddIn
             {
                 cells = target.Cells;
                 ownsCells = cells != null && !ReferenceEquals(cells, target);
-                int cellCount = cells == null ? 1 : Convert.ToInt32(cells.Count);
+                int cellCount = cells == null ? 1 : cells.Count;
                 if (cellCount > 1 && cells != null)
                 {
                     firstCell = cells[1, 1] as Excel.Range;
