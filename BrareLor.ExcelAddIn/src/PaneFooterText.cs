@@ -20,33 +20,33 @@ namespace BrareLor.ExcelAddIn
         }
 
         /// <summary>The value and what became of it; empty while idle.</summary>
-        public static string BuildFooterLeft(LookupResultView r)
+        public static string BuildFooterLeft(LookupResultView result)
         {
-            switch (r.State)
+            switch (result.State)
             {
                 case LookupPaneState.Searching:
-                    return r.Value + FooterDot + "searching…";
+                    return result.Value + FooterDot + "searching…";
                 case LookupPaneState.Results:
-                    return r.Value + FooterDot + r.Rows.Count.ToString(CultureInfo.InvariantCulture) + (r.Rows.Count == 1 ? " record" : " records") + FooterDot + "live DB";
+                    return result.Value + FooterDot + result.Rows.Count.ToString(CultureInfo.InvariantCulture) + (result.Rows.Count == 1 ? " record" : " records") + FooterDot + "live DB";
                 case LookupPaneState.Empty:
-                    return r.Value + FooterDot + "no records";
+                    return result.Value + FooterDot + "no records";
                 case LookupPaneState.Error:
-                    return r.Value + FooterDot + "lookup failed";
+                    return result.Value + FooterDot + "lookup failed";
                 default:
                     return string.Empty;
             }
         }
 
         /// <summary>The time a result took, and the warning when the result limit cut it short.</summary>
-        public static string BuildFooterRight(LookupResultView r)
+        public static string BuildFooterRight(LookupResultView result)
         {
-            if (r.State != LookupPaneState.Results)
+            if (result.State != LookupPaneState.Results)
             {
                 return string.Empty;
             }
 
-            string text = ((int)r.Elapsed.TotalMilliseconds).ToString(CultureInfo.InvariantCulture) + " ms";
-            return r.Truncated ? text + FooterDot + "result limit reached" : text;
+            string text = ((int)result.Elapsed.TotalMilliseconds).ToString(CultureInfo.InvariantCulture) + " ms";
+            return result.Truncated ? text + FooterDot + "result limit reached" : text;
         }
 
         public static string Quote(string value)

@@ -24,7 +24,7 @@ namespace BrareLor.ExcelAddIn
         private bool selectionHooked;
         private SelectedCellHighlight selectedCellHighlight;
         private bool releasingTaskPane;
-        private static readonly string[] CleanupMenuNames = new[] { CellMenuName, "List Range Popup" };
+        private static readonly string[] CellMenuNames = new[] { CellMenuName, "List Range Popup" };
 
         private sealed class WindowPane
         {
@@ -850,7 +850,7 @@ namespace BrareLor.ExcelAddIn
                 ReleaseContextButtons();
                 RemoveExistingContextMenuItems();
 
-                foreach (string menuName in CleanupMenuNames)
+                foreach (string menuName in CellMenuNames)
                 {
                     Office.CommandBar menu = Application.CommandBars[menuName];
                     var button = (Office.CommandBarButton)menu.Controls.Add(Office.MsoControlType.msoControlButton, Type.Missing, Type.Missing, Type.Missing, true);
@@ -892,7 +892,7 @@ namespace BrareLor.ExcelAddIn
         // Deletes this add-in's entries from the cell context menus.
         private void RemoveExistingContextMenuItems()
         {
-            foreach (string menuName in CleanupMenuNames)
+            foreach (string menuName in CellMenuNames)
             {
                 Office.CommandBar menu;
                 try { menu = Application.CommandBars[menuName]; }
