@@ -266,7 +266,7 @@ namespace BrareLor.ExcelAddIn
         /// <summary>
         /// Opens the viewer's settings dialog, optionally seeded with <paramref name="lookupName"/> so the
         /// dialog can pre-select that lookup source. Also watches the settings file so later changes are
-        /// applied, and refreshes the context menu commands once the dialog closes.
+        /// applied, and applies them again once the dialog closes.
         /// </summary>
         public static void OpenSettings(string lookupName)
         {
@@ -278,7 +278,7 @@ namespace BrareLor.ExcelAddIn
             LaunchViewerTool(
                 args,
                 "Settings",
-                () => RefreshContextMenuWhenSettingsClosed(uiContext));
+                () => ApplySettingsWhenClosed(uiContext));
         }
 
         private static void WatchSettingsFile(SynchronizationContext uiContext)
@@ -354,7 +354,7 @@ namespace BrareLor.ExcelAddIn
                 }
             }
 
-            ApplyContextMenuSettings();
+            ApplyAllSettings();
             BrareLorRibbon.RefreshHomeGroup();
         }
 
@@ -492,7 +492,7 @@ namespace BrareLor.ExcelAddIn
             return values.ToArray();
         }
 
-        private static void RefreshContextMenuWhenSettingsClosed(SynchronizationContext uiContext)
+        private static void ApplySettingsWhenClosed(SynchronizationContext uiContext)
         {
             try
             {
@@ -539,7 +539,7 @@ namespace BrareLor.ExcelAddIn
             }
         }
 
-        private static void ApplyContextMenuSettings()
+        private static void ApplyAllSettings()
         {
             try
             {
